@@ -1,0 +1,136 @@
+using System;
+using DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Mastership;
+using DRAVEVIO.Robotics.Paint.Logging;
+
+namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.Mastership
+{
+    /// <summary>
+    /// Wraps the connection's mastership resource; property reads log a failure and then throw it
+    /// again to the caller.
+    /// </summary>
+    public sealed class MastershipResource
+    {
+        private global::DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Mastership.MastershipResource _resource;
+
+        internal MastershipResource(global::DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Mastership.MastershipResource resource)
+        {
+            _resource = resource;
+        }
+
+        public event Handler Changed
+        {
+            add
+            {
+                // Each subscriber adds another inner handler, so with two subscribers one change
+                // calls every handler twice.
+                _resource.Changed += _resource_Changed;
+                _changed += value;
+            }
+            remove
+            {
+                // Removing one subscriber removes one inner handler, which keeps the inner and
+                // outer counts matched.
+                _changed -= value;
+                _resource.Changed -= _resource_Changed;
+            }
+        }
+
+        private void _resource_Changed(object sender, MastershipResourceEventArgs e)
+        {
+            if (_changed != null)
+            {
+                _changed();
+            }
+        }
+
+        public string Name
+        {
+            get
+            {
+                return _resource.Name;
+            }
+        }
+
+        public bool Holdmastership
+        {
+            get
+            {
+                try
+                {
+                    return _resource.Holdmastership;
+                }
+                catch (Exception ex)
+                {
+                    Log.Exception(ex);
+                    throw;
+                }
+            }
+        }
+
+        public int Uid
+        {
+            get
+            {
+                try
+                {
+                    return _resource.Uid;
+                }
+                catch (Exception ex)
+                {
+                    Log.Exception(ex);
+                    throw;
+                }
+            }
+        }
+
+        public string Location
+        {
+            get
+            {
+                try
+                {
+                    return _resource.Location;
+                }
+                catch (Exception ex)
+                {
+                    Log.Exception(ex);
+                    throw;
+                }
+            }
+        }
+
+        public string Alias
+        {
+            get
+            {
+                try
+                {
+                    return _resource.Alias;
+                }
+                catch (Exception ex)
+                {
+                    Log.Exception(ex);
+                    throw;
+                }
+            }
+        }
+
+        public string Application
+        {
+            get
+            {
+                try
+                {
+                    return _resource.Application;
+                }
+                catch (Exception ex)
+                {
+                    Log.Exception(ex);
+                    throw;
+                }
+            }
+        }
+
+        private event Handler _changed;
+    }
+}
