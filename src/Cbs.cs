@@ -48,7 +48,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
 				// Only an exact Success counts. Any other code, or an exception, makes the method
 				// return false after logging.
 				var result = PCP.ExecuteCommand(CommandId.CBSServoEnableOperationOperation, args);
-				if ((result.Result == ((int)CommandResultCode.Success)))
+				if ((result.Result == ((int)CommandResultCode.Ok)))
 					return true;
                 // GetType() logs the runtime type, so a subclass shows its own name in the
                 // message.
@@ -72,7 +72,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
 				// 1 selects disable on the shared enable command, the opposite of ServoEnable's 0.
 				var args = new object[] { 1 };
 				var result = PCP.ExecuteCommand(CommandId.CBSServoEnableOperationOperation, args);
-				if ((result.Result == ((int)CommandResultCode.Success)))
+				if ((result.Result == ((int)CommandResultCode.Ok)))
 					return true;
                 Log.Msg(Log.Severity.Warning, GetType().ToString() + "::ServoDisable()::Failed!");
 			}
@@ -99,7 +99,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
 				// and hold send the same command id, so the array contents alone decide what the
 				// station does.
 				var result = PCP.ExecuteCommand(CommandId.CBSServoBrakeOperation, args);
-				if ((result.Result == ((int)CommandResultCode.Success)))
+				if ((result.Result == ((int)CommandResultCode.Ok)))
 					return true;
                 Log.Msg(Log.Severity.Warning, GetType().ToString() + "::ServoBrakeRelease()::Failed!");
 			}
@@ -125,7 +125,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
                 // Same command id as ServoBrakeRelease. Whether the brake is held or released
                 // depends only on the args the caller supplies.
                 var result = PCP.ExecuteCommand(CommandId.CBSServoBrakeOperation, args);
-                if ((result.Result == ((int)CommandResultCode.Success)))
+                if ((result.Result == ((int)CommandResultCode.Ok)))
                     return true;
                 Log.Msg(Log.Severity.Warning, GetType().ToString() + "::ServoBrakeHold()::Failed!");
             }
@@ -144,8 +144,8 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
 		{
 			try
 			{
-				var result = PCP.ExecuteCommand(CommandId.CbsServoCalibration);
-				if ((result.Result == ((int)CommandResultCode.Success)))
+				var result = PCP.ExecuteCommand(CommandId.CbsServoCalibration, null);
+				if ((result.Result == ((int)CommandResultCode.Ok)))
 					return true;
 				Log.Msg(Log.Severity.Warning, GetType().ToString() + "::ServoCalibrate()::Failed!");
 			}
@@ -172,7 +172,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
 				// this side.
 				var args = new object[] { percent };
 				var result = PCP.ExecuteCommand(CommandId.CbsServeroAcceleration, args);
-				if ((result.Result == ((int)CommandResultCode.Success)))
+				if ((result.Result == ((int)CommandResultCode.Ok)))
 					return true;
                 Log.Msg(Log.Severity.Warning, GetType().ToString() + "::ServoAcceleration()::Failed!");
 			}
@@ -199,7 +199,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
 				// reject, which shows here as a false result.
 				var args = new object[] { percent };
 				var result = PCP.ExecuteCommand(CommandId.CbsServoSpeed, args);
-				if ((result.Result == ((int)CommandResultCode.Success)))
+				if ((result.Result == ((int)CommandResultCode.Ok)))
 					return true;
                 Log.Msg(Log.Severity.Warning, GetType().ToString() + "::ServoSpeed()::Failed!");
 			}
@@ -232,7 +232,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
 				// SingleCommandExecutionOnly is accepted like Success and returned as is, so
 				// callers can tell the two apart. Every other code is collapsed into CommandFailed
 				// below.
-				if (result.Result == CommandResultCode.Success || result.Result == CommandResultCode.SingleCommandExecutionOnly)
+				if (result.Result == CommandResultCode.Ok || result.Result == CommandResultCode.SingleCommandExecutionOnly)
 					return result.Result;
                 Log.Msg(Log.Severity.Warning, GetType().ToString() + "::ServoMoveRightGripper()::Failed!");
 			}
@@ -262,7 +262,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
 				// 2 selects the left side. The address is sent first, as in the right-hand move.
 				var args = new object[] { address, 2 };
                 var result = PCP.ExecuteCommand(CommandId.CBSServoMove, args, newVariantOfCbsServoMove);
-                if (result.Result == CommandResultCode.Success || result.Result == CommandResultCode.SingleCommandExecutionOnly)
+                if (result.Result == CommandResultCode.Ok || result.Result == CommandResultCode.SingleCommandExecutionOnly)
 					return result.Result;
                 Log.Msg(Log.Severity.Warning, GetType().ToString() + "::ServoMoveLeftGripper()::Failed!");
 			}
@@ -364,8 +364,8 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
 			try
 			{
 				// Takes no arguments. Success is the only result that returns true.
-				var result = PCP.ExecuteCommand(CommandId.CbsResetStatesAndRereadData);
-				if ((result.Result == ((int)CommandResultCode.Success)))
+				var result = PCP.ExecuteCommand(CommandId.CbsResetStatesAndRereadData, null);
+				if ((result.Result == ((int)CommandResultCode.Ok)))
 					return true;
                 Log.Msg(Log.Severity.Warning, GetType().ToString() + "::ResetAndRereadData()::Failed!");
 			}
@@ -393,7 +393,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
 				var result = PCP.ExecuteCommand(CommandId.CBSArmVerticalOp, args, newVariantOfCbsArmVert);
                 // As with the moves, SingleCommandExecutionOnly is passed back to the caller, and
                 // any other failure becomes CommandFailed.
-                if (result.Result == CommandResultCode.Success || result.Result == CommandResultCode.SingleCommandExecutionOnly)
+                if (result.Result == CommandResultCode.Ok || result.Result == CommandResultCode.SingleCommandExecutionOnly)
 					return result.Result;
                 Log.Msg(Log.Severity.Warning, GetType().ToString() + "::ArmVerticalUp()::Failed!");
 			}
@@ -419,7 +419,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
 				// 2 means down on the same command that ArmVerticalUp uses with 1.
 				var args = new object[] { 2 };
 				var result = PCP.ExecuteCommand(CommandId.CBSArmVerticalOp, args, newVariantOfCbsArmVert);
-                if (result.Result == CommandResultCode.Success || result.Result == CommandResultCode.SingleCommandExecutionOnly)
+                if (result.Result == CommandResultCode.Ok || result.Result == CommandResultCode.SingleCommandExecutionOnly)
 					return result.Result;
                 Log.Msg(Log.Severity.Warning, GetType().ToString() + "::ArmVerticalDown()::Failed!");
 			}
@@ -450,7 +450,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
 				// action (1 open, 2 close). Here that is {1, 1}, so the right gripper opens.
 				var args = new object[] { 1, 1 };
 				var result = PCP.ExecuteCommand(CommandId.CBSGripperOperation, args, newVariantOfCbsGripper);
-                if (result.Result == CommandResultCode.Success || result.Result == CommandResultCode.SingleCommandExecutionOnly)
+                if (result.Result == CommandResultCode.Ok || result.Result == CommandResultCode.SingleCommandExecutionOnly)
 					return result.Result;
                 Log.Msg(Log.Severity.Warning, GetType().ToString() + "::RightGripperOpen()::Failed!");
 			}
@@ -480,7 +480,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
 				// {1, 2} sends right gripper, close.
 				var args = new object[] { 1, 2 };
 				var result = PCP.ExecuteCommand(CommandId.CBSGripperOperation, args, newVariantOfCbsGripper);
-                if (result.Result == CommandResultCode.Success || result.Result == CommandResultCode.SingleCommandExecutionOnly)
+                if (result.Result == CommandResultCode.Ok || result.Result == CommandResultCode.SingleCommandExecutionOnly)
 					return result.Result;
                 Log.Msg(Log.Severity.Warning, GetType().ToString() + "::RightGripperClose()::Failed!");
 			}
@@ -511,7 +511,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
 				 */
 				const bool newVariantOfCbsGripper = true;
 				var result = PCP.ExecuteCommand(CommandId.CBSGripperOperation, args, newVariantOfCbsGripper);
-                if (result.Result == CommandResultCode.Success || result.Result == CommandResultCode.SingleCommandExecutionOnly)
+                if (result.Result == CommandResultCode.Ok || result.Result == CommandResultCode.SingleCommandExecutionOnly)
 					return result.Result;
                 Log.Msg(Log.Severity.Warning, GetType().ToString() + "::LeftGripperOpen()::Failed!");
 			}
@@ -539,7 +539,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
 				 */
 				const bool newVariantOfCbsGripper = true;
 				var result = PCP.ExecuteCommand(CommandId.CBSGripperOperation, args, newVariantOfCbsGripper);
-                if (result.Result == CommandResultCode.Success || result.Result == CommandResultCode.SingleCommandExecutionOnly)
+                if (result.Result == CommandResultCode.Ok || result.Result == CommandResultCode.SingleCommandExecutionOnly)
 					return result.Result;
                 Log.Msg(Log.Severity.Warning, GetType().ToString() + "::LeftGripperClose()::Failed!");
 			}
@@ -565,7 +565,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
 				// the station count here.
 				var args = new object[] { address, lockBit };
 				var result = PCP.ExecuteCommand(CommandId.CBSStationLocking, args);
-				if ((result.Result == ((int)CommandResultCode.Success)))
+				if ((result.Result == ((int)CommandResultCode.Ok)))
 					return true;
                 Log.Msg(Log.Severity.Warning, GetType().ToString() + "::StationLock()::Failed!");
 			}
@@ -589,7 +589,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
 				const int unlockBit = 2;
 				var args = new object[] { address, unlockBit };
 				var result = PCP.ExecuteCommand(CommandId.CBSStationLocking, args);
-				if ((result.Result == ((int)CommandResultCode.Success)))
+				if ((result.Result == ((int)CommandResultCode.Ok)))
 					return true;
                 Log.Msg(Log.Severity.Warning, GetType().ToString() + "::StationUnlock()::Failed!");
 			}
@@ -617,7 +617,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
 				// direction comes from the command id, not from the sign alone.
 				var args = new object[] { stepInMillimeter };
 				var result = PCP.ExecuteCommand(CommandId.CBSArmVerticalStepUp, args, newVariantOfCbsArmVertStepUp);
-                if (result.Result == CommandResultCode.Success || result.Result == CommandResultCode.SingleCommandExecutionOnly)
+                if (result.Result == CommandResultCode.Ok || result.Result == CommandResultCode.SingleCommandExecutionOnly)
 					return result.Result;
                 Log.Msg(Log.Severity.Warning, GetType().ToString() + "::ArmVerticalStepUp()::Failed!");
 			}
@@ -645,7 +645,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
 				// Uses its own command id, separate from the step-up command. The value itself is
 				// sent exactly as given.
 				var result = PCP.ExecuteCommand(CommandId.CBSArmVerticalStepDown, args, newVariantOfCbsArmVertStepDown);
-                if (result.Result == CommandResultCode.Success || result.Result == CommandResultCode.SingleCommandExecutionOnly)
+                if (result.Result == CommandResultCode.Ok || result.Result == CommandResultCode.SingleCommandExecutionOnly)
 					return result.Result;
                 Log.Msg(Log.Severity.Warning, GetType().ToString() + "::ArmVerticalStepDown()::Failed!");
 			}
@@ -670,7 +670,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
 				// The parameter goes through unvalidated. Only Success returns true.
 				var args = new object[] { par1 };
 				var result = PCP.ExecuteCommand(CommandId.CbsSemiAutomaticMaintenanceOp, args);
-				if ((result.Result == ((int)CommandResultCode.Success)))
+				if ((result.Result == ((int)CommandResultCode.Ok)))
 					return true;
                 Log.Msg(Log.Severity.Warning, GetType().ToString() + "::CbsSemiAutomaticMaintenanceOp()::Failed!");
 			}

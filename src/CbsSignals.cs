@@ -21,6 +21,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
 
         // Signal storing variables
         private double m_AngleAct;
+        private double m_VertAct;
         private CbsCalibrationState m_CalStatus;
 
         // Event handlers for external users
@@ -409,6 +410,14 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
         }
 
         private Cbs _cbs;
+
+        /// <summary>
+        /// The plain station reads no vertical-axis signal, so this stays at its cached value.
+        /// </summary>
+        public double VertAct
+        {
+            get { return m_VertAct; }
+        }
 
         /// <summary>
         /// Vertical position change eventhandler. Never raised.

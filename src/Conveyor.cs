@@ -3,7 +3,6 @@ using ici.ips;
 using DRAVEVIO.Robotics.Paint.Controller.IRC5.Configuration;
 using DRAVEVIO.Robotics.Paint.PIB;
 using DRAVEVIO.Robotics.Paint.IPS.Util;
-using DRAVEVIO.Robotics.Paint.Globalization;
 using DRAVEVIO.Robotics.Paint.Logging;
 
 namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint

@@ -1,7 +1,6 @@
 using System;
 using IOSystem = DRAVEVIO.Robotics.Paint.Controller.IRC5.IOSystem;
 using DRAVEVIO.Robotics.Paint.Logging;
-using DRAVEVIO.Robotics.Paint.Controller.IRC5.RobApi1.IOSystem;
 
 namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
 {

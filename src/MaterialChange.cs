@@ -181,7 +181,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
         /// Engine states not listed leave the previous status unchanged, though the status event is
         /// still raised.
         /// </summary>
-        void McEngineState_McEngineStateChanged(object sender, McEnginestateChangedEventArgs e)
+        void McEngineState_McEngineStateChanged(object sender, RobApi2.Paint.McEnginestateChangedEventArgs e)
         {
             switch (e.State)
             {
@@ -209,7 +209,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
                 ThreadPool.QueueUserWorkItem((_) => this._statusChanged(this, this.Status));
             }
         }
-        void task_ExecutionStateChanged(Task sender, ExecutionState value)
+        void task_ExecutionStateChanged(Task sender, Rapid.ExecutionState value)
         {
             this.UpdateTaskStates();
         }
@@ -224,7 +224,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
                 {
                     if (t.Name.ToLower().StartsWith("mctask"))
                     {
-                        if (t.ExecutionState != ExecutionState.Stopped)
+                        if (t.ExecutionState != Rapid.ExecutionState.Stopped)
                         {
                             mcTaskStopped = true;
                             break;

@@ -5,7 +5,6 @@ using System.Threading;
 using DRAVEVIO.Robotics.Paint.Controller.IRC5;
 using DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint;
 using DRAVEVIO.Robotics.Paint.Logging;
-using Attribute = DRAVEVIO.Robotics.RobApi2.Base.Attribute;
 
 #endregion
 

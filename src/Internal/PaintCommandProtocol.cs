@@ -1,6 +1,5 @@
 using System;
 
-using DRAVEVIO.Robotics.Paint.Log2;
 using DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint;
 using DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2;
 using DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint;

@@ -41,7 +41,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.JobQueue
 
             // Any result other than OK is logged and reported as false. Exceptions from
             // ExecuteCommand are not caught here, unlike Insert, JobDelete and JobModify.
-            if (_controller.PCP.ExecuteCommand(CommandId.JobQueueAppend, parameterArray).Result == PPExecutionResult.OK)
+            if (_controller.PCP.ExecuteCommand(CommandId.JobQueueAppend, parameterArray).Result == CommandResultCode.Ok)
             {
                 return true;
             }
@@ -66,7 +66,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.JobQueue
 
         public bool Erase()
         {
-            if (_controller.PCP.ExecuteCommand(CommandId.JobQueueErase, null).Result == PPExecutionResult.OK)
+            if (_controller.PCP.ExecuteCommand(CommandId.JobQueueErase, null).Result == CommandResultCode.Ok)
             {
                 return true;
             }
@@ -79,7 +79,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.JobQueue
 
         public bool Clear()
         {
-            if (_controller.PCP.ExecuteCommand(CommandId.JobQueueClear, null).Result == PPExecutionResult.OK)
+            if (_controller.PCP.ExecuteCommand(CommandId.JobQueueClear, null).Result == CommandResultCode.Ok)
             {
                 return true;
             }
@@ -97,7 +97,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.JobQueue
                 // Same nine-value layout as Append, with the target position added as a tenth
                 // value.
                 object[] parameterArray = new object[] { progNo, materialNumber, progOpt1, 0, 0, 0, 0, 0, quantity, position };
-                if (_controller.PCP.ExecuteCommand(CommandId.JobQueueInsert, parameterArray).Result == PPExecutionResult.OK)
+                if (_controller.PCP.ExecuteCommand(CommandId.JobQueueInsert, parameterArray).Result == CommandResultCode.Ok)
                 {
                     return true;
                 }
@@ -116,7 +116,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.JobQueue
 
         public bool Shift()
         {
-            if (_controller.PCP.ExecuteCommand(CommandId.JobQueueShift, null).Result == PPExecutionResult.OK)
+            if (_controller.PCP.ExecuteCommand(CommandId.JobQueueShift, null).Result == CommandResultCode.Ok)
             {
                 return true;
             }
@@ -134,7 +134,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.JobQueue
             try
             {
                 object[] parameterArray = new object[] { Jobid };
-                if (_controller.PCP.ExecuteCommand(CommandId.JobQueueDelete, parameterArray).Result == PPExecutionResult.OK)
+                if (_controller.PCP.ExecuteCommand(CommandId.JobQueueDelete, parameterArray).Result == CommandResultCode.Ok)
                 {
                     return true;
                 }
@@ -167,7 +167,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.JobQueue
             {
                 // Append's nine-value layout, followed by the queue id of the job to change.
                 object[] parameterArray = new object[] { prgIndex, mtrlIndex, prgOpt1t, prgOpt2, prgOpt3, prgOpt4, prgOpt5, prgOpt6, quantityt, queueId };
-                if (_controller.PCP.ExecuteCommand(CommandId.JobQueueModify, parameterArray).Result == PPExecutionResult.OK)
+                if (_controller.PCP.ExecuteCommand(CommandId.JobQueueModify, parameterArray).Result == CommandResultCode.Ok)
                 {
                     return true;
                 }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.Export;
 using DRAVEVIO.Robotics.Paint.Logging;
 
 

@@ -1,7 +1,5 @@
 using System;
-using DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.Export;
 using Domain = DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint;
-using ErrorCode = DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.Export.ErrorCode;
 using DRAVEVIO.Robotics.Paint.Logging;
 
 namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.McEngineState

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Internal;
 using DRAVEVIO.Robotics.RobApi2.Parser;
-using Ionics;
 using DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Rapid;
 using System.Threading;
 using DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.IoSystem;

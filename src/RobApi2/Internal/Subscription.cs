@@ -238,7 +238,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Internal
         {
             // Any frame, not just text, restarts the keep-alive window.
             _keepAliveTimer.Change(_timeoutInMilliseconds, Timeout.Infinite);
-            if (e != null && e.Type == Opcode.Text)
+            if (e != null && e.IsText)
             {
                 try
                 {

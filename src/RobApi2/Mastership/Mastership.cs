@@ -5,7 +5,6 @@ using System.Linq;
 using DRAVEVIO.Robotics.RobApi2.Parser;
 using DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Internal;
 using DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint;
-using DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.Export;
 using DRAVEVIO.Robotics.Paint.Logging;
 using System.Threading;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Internal;
 using DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint;
 using DRAVEVIO.Robotics.RobApi2.Parser;
-using Ionics;
 using DRAVEVIO.Robotics.Paint.IO.FileServices;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;

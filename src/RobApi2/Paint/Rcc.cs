@@ -372,7 +372,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint
 				var state = res.ResultToAppState();
 				if (state != null)
 				{
-					Logger.LogMessage(Logging.Severity.Error, this.GetType().ToString(), state.ToString());
+					Logger.LogMessage(Severity.Error, this.GetType().ToString(), state.ToString());
 				}
 				return false;
 			}

@@ -7,6 +7,8 @@ using DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Rapid;
 
 namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint
 {
+    using ExecutionState = DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Rapid.ExecutionState;
+
     /// <summary>
     /// Combines the cycle state and the RAPID execution state into one robot state.
     /// </summary>

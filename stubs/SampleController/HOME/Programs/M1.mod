@@ -1,0 +1,4 @@
+MODULE M1
+    PROC main()
+    ENDPROC
+ENDMODULE

@@ -1,0 +1,4 @@
+MODULE M2
+    PROC main()
+    ENDPROC
+ENDMODULE

@@ -1,0 +1,4 @@
+MODULE M5
+    PROC main()
+    ENDPROC
+ENDMODULE

@@ -1,0 +1,3 @@
+MODULE McData
+    VAR num nMcStep := 0;
+ENDMODULE
