@@ -483,9 +483,11 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Internal
             {
                 _impersonated = false;
             }
-            else if (!_impersonated && robApi2ConnectionState == RobApi2ConnectionState.StatlessConnected)
+            else if (!_impersonated && _uidToImpersonate != 0 && robApi2ConnectionState == RobApi2ConnectionState.StatlessConnected)
             {
-                // Any successful stateless request after a loss triggers impersonation.
+                // Any successful stateless request after a loss triggers impersonation. Without a
+                // uid there is none, and the fresh client Impersonate makes would drop the session
+                // cookie that the websocket is opened with.
                 // Impersonate can itself move the state to Impersonated before this call goes on.
                 Impersonate();
             }
