@@ -46,6 +46,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5
         /// </summary>
         private const string SessionCookie = "ABBCX";
         private const int PageSize = 20;
+        private const int CommandTime = 100;
         private static readonly XNamespace X = "http://www.w3.org/1999/xhtml";
         private static readonly string[] RccForms = { "dock", "undock", "move_hammer", "clean_all", "clean_current", "clean_cancel", "calibrate", "clean_range" };
         private static readonly string[] Domains = { "cfg", "motion", "rapid" };
@@ -279,7 +280,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5
             return R("commandresult-entry", "result-" + result["serial"], "/rw/paint/command/" + result["serial"], result);
         }
 
-        private Res Mastership(string domain, string receiver)
+        private Res Mastership(string domain, Session receiver)
         {
             Session holder;
             lock (_lock)
@@ -288,7 +289,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5
             }
             return R("msh-resource-value", domain, "/rw/mastership/" + domain, new[]
             {
-                P("holdmastership", holder != null && holder.User == receiver ? "1" : "0"),
+                P("holdmastership", holder != null && holder == receiver ? "1" : "0"),
                 P("uid", holder == null ? "-1" : holder.Uid.ToString()),
                 P("location", holder == null ? string.Empty : holder.Location),
                 P("alias", holder == null ? string.Empty : holder.User),
@@ -299,7 +300,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5
         /// <summary>
         /// The resources a subscriber of the URL gets at once, or null for an unknown URL.
         /// </summary>
-        private IEnumerable<Res> Current(string url, string user)
+        private IEnumerable<Res> Current(string url, Session session)
         {
             switch (url)
             {
@@ -314,7 +315,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5
             }
             if (url.StartsWith("rw/mastership/") && Domains.Contains(url.Substring(14)))
             {
-                return new[] { Mastership(url.Substring(14), user) };
+                return new[] { Mastership(url.Substring(14), session) };
             }
             if (url.StartsWith("rw/iosystem/signals/"))
             {
@@ -379,13 +380,12 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5
         }
 
         /// <summary>
-        /// A subscription group: made by one session, whose websocket receives its events; any
-        /// session of the controller may add to it or remove from it by its number.
+        /// A subscription group: made by one session, whose websocket receives its events.
         /// </summary>
         private class Group
         {
             public string Id;
-            public string User;
+            public Session Owner;
             public HashSet<string> Subscriptions = new HashSet<string>();
             public PollSocket Socket;
         }
@@ -497,7 +497,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5
             }
             if (method == "POST" && path == "subscription")
             {
-                Group group = new Group { User = session.User };
+                Group group = new Group { Owner = session };
                 lock (_lock)
                 {
                     group.Id = (++_nextGroup).ToString();
@@ -537,7 +537,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5
             }
             if (method == "GET")
             {
-                IEnumerable<Res> resources = Current(path, session.User);
+                IEnumerable<Res> resources = Current(path, session);
                 if (resources != null)
                 {
                     return Page("/" + path, "/" + path + "?action=show", null, resources, null);
@@ -594,7 +594,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5
         private string Subscribe(Group group, string url)
         {
             string key = url.TrimStart('/');
-            IEnumerable<Res> resources = Current(key, group.User) ?? new Res[0];
+            IEnumerable<Res> resources = Current(key, group.Owner) ?? new Res[0];
             lock (_lock)
             {
                 group.Subscriptions.Add(key);
@@ -623,7 +623,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5
             {
                 Session holder;
                 _masters.TryGetValue(domain, out holder);
-                if (holder != null && holder.User != session.User)
+                if (holder != null && holder != session)
                 {
                     status = 409;
                     return null;
@@ -647,8 +647,8 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5
         }
 
         /// <summary>
-        /// Keeps the command, answers its serial, and once that answer is out adds the command's
-        /// result to the list and pushes it.
+        /// Keeps the command and answers its serial; a moment after that answer is out, adds the
+        /// command's result to the list and pushes it.
         /// </summary>
         private string Send(NameValueCollection form, ref Action after)
         {
@@ -664,8 +664,11 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5
                 }
                 result = new Dictionary<string, string> { { "serial", (++_nextSerial).ToString() }, { "result", set.Key.ToString() }, { "data", set.Value ?? string.Empty } };
             }
-            after = () =>
+            after = () => System.Threading.ThreadPool.QueueUserWorkItem(_ =>
             {
+                // The controller takes a moment to carry a command out; its result comes after
+                // the answer, once the client can be waiting for it.
+                System.Threading.Thread.Sleep(CommandTime);
                 lock (_lock)
                 {
                     _results.Add(result);
@@ -675,7 +678,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5
                     }
                 }
                 Push("rw/paint/command", new[] { CommandResult(result) });
-            };
+            });
             return Page("/rw/paint/command", null, null, new[] { R("paint-command-serial", "serial", "/rw/paint/command", new[] { P("serial", result["serial"]) }) }, null);
         }
 
@@ -691,7 +694,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5
         /// <summary>
         /// Sends the changed resources to every group that holds the URL.
         /// </summary>
-        private void PushEach(string url, Func<string, IEnumerable<Res>> resources)
+        private void PushEach(string url, Func<Session, IEnumerable<Res>> resources)
         {
             List<Group> receivers;
             lock (_lock)
@@ -700,7 +703,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5
             }
             foreach (Group group in receivers)
             {
-                group.Socket.SendText(Page("/poll/" + group.Id, null, null, resources(group.User), null));
+                group.Socket.SendText(Page("/poll/" + group.Id, null, null, resources(group.Owner), null));
             }
         }
 
