@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint;
 using IRC5 = DRAVEVIO.Robotics.Paint.Controller.IRC5;
@@ -61,10 +62,51 @@ namespace Tests
             }
         }
 
+        /// <summary>
+        /// The commands that reached the controller since the given count.
+        /// </summary>
+        public System.Collections.Generic.List<IRC5.ReceivedAction> CommandsSince(int count)
+        {
+            return Robot.WebService.Commands.Skip(count).ToList();
+        }
+
         public void Dispose()
         {
             Robot.Dispose();
             Directory.Delete(Folder, true);
+        }
+    }
+}
+
+namespace Tests
+{
+    /// <summary>
+    /// Collects the values an event hands over and waits, at most five seconds, for one.
+    /// </summary>
+    public class Events<T>
+    {
+        private readonly System.Collections.Concurrent.BlockingCollection<T> _values = new System.Collections.Concurrent.BlockingCollection<T>();
+
+        public void Add(T value)
+        {
+            _values.Add(value);
+        }
+
+        /// <summary>
+        /// The first value that meets the condition; the values before it are dropped.
+        /// </summary>
+        public T Wait(Func<T, bool> condition)
+        {
+            DateTime end = DateTime.Now.AddSeconds(5);
+            T value;
+            while (_values.TryTake(out value, Math.Max(0, (int)(end - DateTime.Now).TotalMilliseconds)))
+            {
+                if (condition(value))
+                {
+                    return value;
+                }
+            }
+            throw new TimeoutException("No event value met the condition.");
         }
     }
 }
