@@ -50,7 +50,14 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.Rcc
 			// Read on every access, so values reflect the connection's current Rcc object.
 			get
 			{
-				return this._controller.RobApi2Connection.Paint.Rcc;
+				RobApi2.Paint.Rcc rcc = this._controller.RobApi2Connection.Paint.Rcc;
+				// Only the change event refreshes the device's values, so without it they are read
+				// now.
+				if (!_isSubscribed)
+				{
+					rcc.UpdateRccDevice();
+				}
+				return rcc;
 			}
 		}
 

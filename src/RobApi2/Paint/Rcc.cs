@@ -73,7 +73,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint
 		/// <summary>
 		/// Updates the device from the values in the resource state.
 		/// </summary>
-		private void UpdateRccDevice()
+		internal void UpdateRccDevice()
 		{
 			AppState state = null;
 			try
