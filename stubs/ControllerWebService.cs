@@ -380,7 +380,8 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5
         }
 
         /// <summary>
-        /// A subscription group: made by one session, whose websocket receives its events.
+        /// A subscription group: made by one session, whose websocket receives its events; events
+        /// before the websocket is open wait for it.
         /// </summary>
         private class Group
         {
@@ -388,6 +389,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5
             public Session Owner;
             public HashSet<string> Subscriptions = new HashSet<string>();
             public PollSocket Socket;
+            public List<string> Pending = new List<string>();
         }
 
         private void Serve(HttpRequestEventArgs e, string method)
@@ -664,11 +666,10 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5
                 }
                 result = new Dictionary<string, string> { { "serial", (++_nextSerial).ToString() }, { "result", set.Key.ToString() }, { "data", set.Value ?? string.Empty } };
             }
-            after = () => System.Threading.ThreadPool.QueueUserWorkItem(_ =>
+            // The controller takes a moment to carry a command out; its result comes after the
+            // answer, once the client can be waiting for it.
+            after = () => System.Threading.Tasks.Task.Delay(CommandTime).ContinueWith(_ =>
             {
-                // The controller takes a moment to carry a command out; its result comes after
-                // the answer, once the client can be waiting for it.
-                System.Threading.Thread.Sleep(CommandTime);
                 lock (_lock)
                 {
                     _results.Add(result);
@@ -696,14 +697,30 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5
         /// </summary>
         private void PushEach(string url, Func<Session, IEnumerable<Res>> resources)
         {
-            List<Group> receivers;
             lock (_lock)
             {
-                receivers = _groups.Values.Where(g => g.Socket != null && g.Subscriptions.Contains(url)).ToList();
+                foreach (Group group in _groups.Values.Where(g => g.Subscriptions.Contains(url)))
+                {
+                    string message = Page("/poll/" + group.Id, null, null, resources(group.Owner), null);
+                    if (group.Socket == null)
+                    {
+                        group.Pending.Add(message);
+                    }
+                    else
+                    {
+                        group.Socket.SendText(message);
+                    }
+                }
             }
-            foreach (Group group in receivers)
+        }
+
+        private void Open(Group group, PollSocket socket)
+        {
+            lock (_lock)
             {
-                group.Socket.SendText(Page("/poll/" + group.Id, null, null, resources(group.Owner), null));
+                group.Socket = socket;
+                group.Pending.ForEach(socket.SendText);
+                group.Pending.Clear();
             }
         }
 
@@ -733,7 +750,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5
                     Context.WebSocket.Close(CloseStatusCode.PolicyViolation, "no subscription group");
                     return;
                 }
-                session.Group.Socket = this;
+                _service.Open(session.Group, this);
             }
         }
 
