@@ -15,6 +15,9 @@ namespace Tests
     {
         public ControllerFixture()
         {
+            // The library blocks pool threads while it waits for commands and events; the host
+            // gives it enough of them.
+            ThreadPool.SetMinThreads(64, 64);
             Folder = Path.Combine(Path.GetTempPath(), "paint-" + Guid.NewGuid().ToString("N"));
             Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SampleController"), Folder);
             Prepare(Folder);
