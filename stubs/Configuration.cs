@@ -152,7 +152,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.IOSystem
             }
         }
 
-        public IList<IOSignal> Signals
+        internal IList<IOSignal> Signals
         {
             get { return _signals.AsReadOnly(); }
         }

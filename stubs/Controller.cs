@@ -49,7 +49,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5
             Host = "127.0.0.1:" + WebService.Port;
         }
 
-        public string Folder { get; private set; }
+        private string Folder { get; set; }
 
         public Guid GUID { get; private set; }
 
