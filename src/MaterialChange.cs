@@ -336,8 +336,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
                     indexList.Add(mat.Index);
                 }
                 Int32 index = -1;
-                // Returns the lowest gap among 0..Count-1; for indexes {0,1,2} the loop ends at 3
-                // and 4 is returned, skipping 3.
+                // Returns the lowest gap among 0..Count-1, or Count when there is none.
                 for( index = 0; index < indexList.Count; index++ )
                 {
                     if( !indexList.Contains( index ) )
@@ -345,7 +344,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
                         return index;
                     }
                 }
-                return index + 1;
+                return index;
             }
             catch( Exception ex )
             {

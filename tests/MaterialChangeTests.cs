@@ -44,7 +44,7 @@ namespace Tests
             Assert.Equal(3, _change.Materials.Count);
             DRAVEVIO.Robotics.Paint.IO.FileServices.File.WriteAllText(file, "0,Base\r\n1,Red, glossy\r\nx,Bad\r\n2\r\n 2 ,Blue\r\n2,Twice\r\n");
             Assert.Equal(new[] { "Base", "Red, glossy", "Blue" }, _change.Materials.Select(m => m.Name));
-            Assert.Equal(4, _change.GetUnusedIndex());
+            Assert.Equal(3, _change.GetUnusedIndex());
             DRAVEVIO.Robotics.Paint.IO.FileServices.File.WriteAllText(file, sample);
         }
 
