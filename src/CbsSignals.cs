@@ -61,10 +61,8 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
             {
                 try
                 {
-                    // The signal is read only while CalStatusChanged has handlers; otherwise the
-                    // cached value is returned, which stays NotCalibrated until a handler is
-                    // added. A read failure is logged and the last cached state is returned.
-                    if (m_CalStatusChanged != null)
+                    // A read failure is logged and the last cached state is returned.
+                    if (m_ioCalStatus != null)
                         switch ((int)m_ioCalStatus.Value)
                         {
                             case 0:
@@ -131,10 +129,8 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
             {
                 try
                 {
-                    // As with CalStatus, the signal is read only while AngleActChanged has
-                    // handlers; otherwise the value last cached by the change handler or an
-                    // earlier read is returned.
-                    if (m_AngleActChanged != null)
+                    // On a missing signal or a read failure the last cached value is returned.
+                    if (m_ioAngleAct != null)
                     {
                         m_AngleAct = m_ioAngleAct.Value;
                     }
@@ -380,8 +376,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
         {
             try
             {
-                // Reading CalStatus here refreshes the cache from the signal, because handlers are
-                // attached whenever this runs.
+                // Reading CalStatus here refreshes the cache from the signal.
                 if (m_CalStatusChanged != null)
                     m_CalStatusChanged(_cbs, CalStatus);
             }
@@ -396,9 +391,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
         {
             try
             {
-                // The cast drops the fraction before caching and raising the event, so a signal
-                // value of 12.7 is reported as 12 and -3.9 as -3.
-                m_AngleAct = (int)value;
+                m_AngleAct = value;
                 if (m_AngleActChanged != null)
                     m_AngleActChanged(_cbs, m_AngleAct);
             }

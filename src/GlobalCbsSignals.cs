@@ -65,9 +65,6 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
 		{
 			get
 			{
-				// Always reports NotCalibrated and also overwrites the stored status, so a later
-				// CalStatusChanged subscriber gets NotCalibrated instead of NotApplicable.
-				_calStatus = CbsCalibrationState.NotCalibrated;
 				return _calStatus;
 			}
 		}
@@ -384,10 +381,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
 		{
 			try
 			{
-				// The value is truncated to a whole number here, while the AngleAct getter keeps
-				// the fraction; for example 12.7 is reported as 12 by the event but 12.7 by the
-				// getter.
-				_angleAct = (int)value;
+				_angleAct = value;
 				if (_angleActChanged != null)
 				{
 					_angleActChanged(_cbs, _angleAct);
@@ -475,9 +469,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
         {
             try
             {
-                // Truncated to a whole number like the angle, for example 45.9 becomes 45, unlike
-                // the VertAct getter.
-                _vertAct = (int)value;
+                _vertAct = value;
                 if (_vertActChanged != null)
                 {
                     _vertActChanged(_cbs, _vertAct);

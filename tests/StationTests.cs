@@ -76,6 +76,11 @@ namespace Tests
         public void StationSignalsAndTheirEvents()
         {
             Cbs cbs = _change.Cbs;
+            _f.Robot.IOSystem.GetSignal("H1CalStatus").Value = 1;
+            _f.Robot.IOSystem.GetSignal("H1AngleAct").Value = 30.25;
+            Assert.Equal(CbsCalibrationState.Point1Calibrated, cbs.CalStatus);
+            Assert.Equal(30.25, cbs.AngleAct);
+
             Events<CbsCalibrationState> calibration = new Events<CbsCalibrationState>();
             Events<bool> brake = new Events<bool>();
             Events<double> angle = new Events<double>();
@@ -89,7 +94,7 @@ namespace Tests
             Assert.True(brake.Wait(v => true));
             Assert.Equal(1.0, _f.Robot.IOSystem.GetSignal("H1Brake").Value);
             _f.Robot.IOSystem.GetSignal("H1AngleAct").Value = 12.7;
-            Assert.Equal(12.0, angle.Wait(v => true));
+            Assert.Equal(12.7, angle.Wait(v => true));
             Assert.Equal(12.7, cbs.AngleAct);
             cbs.Enabled = true;
             Assert.True(cbs.Enabled);
@@ -134,9 +139,13 @@ namespace Tests
             Cbs cbs = _f.Paint.ActiveMaterialChange.Cbs;
             Events<CbsCalibrationState> calibration = new Events<CbsCalibrationState>();
             Events<bool> brake = new Events<bool>();
+            Events<double> angle = new Events<double>();
+            Events<double> vertical = new Events<double>();
             cbs.CalStatusChanged += (sender, value) => calibration.Add(value);
             Assert.Equal(CbsCalibrationState.NotApplicable, calibration.Wait(v => true));
             cbs.BrakeChanged += (sender, value) => brake.Add(value);
+            cbs.AngleActChanged += (sender, value) => angle.Add(value);
+            cbs.VertActChanged += (sender, value) => vertical.Add(value);
 
             cbs.Brake = true;
             Assert.Equal(1.0, _f.Robot.IOSystem.GetSignal("H1VertAxisBrake").Value);
@@ -149,8 +158,11 @@ namespace Tests
             _f.Robot.IOSystem.GetSignal("H1VertAxisEn").Value = 1;
             Assert.True(cbs.Enabled);
             _f.Robot.IOSystem.GetSignal("H1AngleAxisActPos").Value = 33.5;
+            Assert.Equal(33.5, angle.Wait(v => true));
             Assert.Equal(33.5, cbs.AngleAct);
-            Assert.Equal(CbsCalibrationState.NotCalibrated, cbs.CalStatus);
+            _f.Robot.IOSystem.GetSignal("H1VertAxisActPos").Value = 45.9;
+            Assert.Equal(45.9, vertical.Wait(v => true));
+            Assert.Equal(CbsCalibrationState.NotApplicable, cbs.CalStatus);
         }
     }
 }
