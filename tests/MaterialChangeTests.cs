@@ -135,10 +135,11 @@ namespace Tests
             Assert.True(ControllerFixture.Until(() => engine.McEnginestate == McEnginestateState.Prepare));
             Events<McEnginestateState> states = new Events<McEnginestateState>();
             engine.McEnginestateChanged += state => states.Add(state);
+            engine.McEnginestateChanged += state => { };
             _f.Robot.WebService.McEngineState = "sync";
             states.Wait(s => s == McEnginestateState.Sync);
             _f.Robot.WebService.McEngineState = "unknown";
-            states.Wait(s => s == McEnginestateState.Uninitialized);
+            Assert.Equal(McEnginestateState.Uninitialized, states.Wait(s => true));
         }
     }
 }

@@ -145,9 +145,10 @@ namespace Tests
 
             Events<string> values = new Events<string>();
             rapid.Changed += () => values.Add(rapid.Holdmastership + " " + rapid.Uid + " " + rapid.Alias + " " + rapid.Location);
+            rapid.Changed += () => { };
             Assert.True(_f.Paint.MotorsOn());
             values.Wait(v => v == "True 0 operator 127.0.0.1");
-            values.Wait(v => v == "False -1  ");
+            Assert.Equal("False -1  ", values.Wait(v => true));
         }
 
         [Fact]

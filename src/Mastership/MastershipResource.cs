@@ -21,17 +21,17 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.Mastership
         {
             add
             {
-                // Each subscriber adds another inner handler, so with two subscribers one change
-                // calls every handler twice.
-                _resource.Changed += _resource_Changed;
+                // The inner handler is added for the first subscriber only.
+                if (_changed == null)
+                    _resource.Changed += _resource_Changed;
                 _changed += value;
             }
             remove
             {
-                // Removing one subscriber removes one inner handler, which keeps the inner and
-                // outer counts matched.
+                // The inner handler is removed when the last subscriber is gone.
                 _changed -= value;
-                _resource.Changed -= _resource_Changed;
+                if (_changed == null)
+                    _resource.Changed -= _resource_Changed;
             }
         }
 

@@ -54,17 +54,17 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.McEngineState
         {
             add
             {
-                // Hooks the connection-level event on every add, not only the first one, so adding
-                // two handlers hooks it twice.
-                _paintController.RobApi2Connection.Paint.McEngineState.AddHandlerToChangedEvent(RobApi2McEnginestateChanged);
+                // Hooks the connection-level event for the first handler only.
+                if (_mcEnginestateChanged == null)
+                    _paintController.RobApi2Connection.Paint.McEngineState.AddHandlerToChangedEvent(RobApi2McEnginestateChanged);
                 _mcEnginestateChanged += value;
             }
             remove
             {
                 _mcEnginestateChanged -= value;
-                // Local handler is removed first, then one hook on the connection is released to
-                // match the one taken on add.
-                _paintController.RobApi2Connection.Paint.McEngineState.RemoveHandlerToChangedEvent(RobApi2McEnginestateChanged);
+                // The hook on the connection is released when the last handler is gone.
+                if (_mcEnginestateChanged == null)
+                    _paintController.RobApi2Connection.Paint.McEngineState.RemoveHandlerToChangedEvent(RobApi2McEnginestateChanged);
             }
         }
 
