@@ -110,9 +110,12 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
       }
       remove
       {
-        // Any removal stops polling, even when other handlers remain subscribed.
-        StopTimer();
+        // Polling stops when the last handler leaves.
         _changed -= value;
+        if (_changed == null)
+        {
+          StopTimer();
+        }
         }
       }
 
@@ -164,8 +167,9 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
             }
           else
             {
-            // all is ready
+            // all is ready; the next subscription reads the file list again
             StopTimer();
+            _fileInfos = null;
             FireUpgradeStateChanged(new UpgradeInfo());
             }
           }

@@ -163,8 +163,11 @@ namespace Tests
 
             Events<UpgradeInfo> infos = new Events<UpgradeInfo>();
             EventHandler<UpgradeEventArgs> handler = (sender, e) => infos.Add(e.UpgradeInfo);
+            EventHandler<UpgradeEventArgs> other = (sender, e) => { };
+            _f.Paint.Upgrade.Changed += other;
             _f.Paint.Upgrade.Changed += handler;
             UpgradeInfo first = infos.Wait(i => true);
+            _f.Paint.Upgrade.Changed -= other;
             Assert.Equal(UpgradeState.Downloading, first.State);
             Assert.Null(first.AppInfo);
             Assert.Equal("12:03", first.DateTimeInfo);
@@ -178,6 +181,11 @@ namespace Tests
                 File.Delete(file);
             }
             Assert.Equal(UpgradeState.Idle, infos.Wait(i => i != null && i.State != UpgradeState.Failed).State);
+            _f.Paint.Upgrade.Changed -= handler;
+
+            File.WriteAllText(folder + "node5.status", "IPS 2.2\nDownloading\n12:05\n");
+            _f.Paint.Upgrade.Changed += handler;
+            Assert.Equal("12:05", infos.Wait(i => true).DateTimeInfo);
             _f.Paint.Upgrade.Changed -= handler;
         }
     }
