@@ -37,6 +37,21 @@ namespace Tests
             task.ExecutionState = IRC5.Rapid.ExecutionState.Running;
             statuses.Wait(s => s == Status.ExecutingIdle);
             Assert.Equal(Status.ExecutingIdle, _unit.Status);
+            _f.Robot.WebService.CycleState = "inhibited";
+            statuses.Wait(s => s == Status.Disabled);
+
+            // Both sources change together, as when a program starts or ends: the unit settles
+            // on the status of the last pair.
+            for (int round = 0; round < 25; round++)
+            {
+                bool start = round % 2 == 0;
+                _f.Robot.WebService.CycleState = start ? "in_module" : "idle";
+                task.ExecutionState = start ? IRC5.Rapid.ExecutionState.Running : IRC5.Rapid.ExecutionState.Stopped;
+                Status expected = start ? Status.ExecutingJob : Status.Stopped;
+                Assert.True(ControllerFixture.Until(() => _unit.Status == expected));
+                System.Threading.Thread.Sleep(50);
+                Assert.Equal(expected, _unit.Status);
+            }
         }
 
         [Fact]

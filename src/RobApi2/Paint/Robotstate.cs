@@ -19,6 +19,10 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint
         private CyclestateState _cyclestateState = CyclestateState.Unknown;
         private ExecutionState _executionState;
 
+        // Both sources report on their own threads; the lock keeps each update of a field and
+        // the state derived from it together.
+        private object _lock = new object();
+
         private event EventHandler<RobotStateChangedEventArgs> _robotStateChanged;
         private RobApi2Connection _connection;
               
@@ -53,8 +57,11 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint
         public void AddHandlerToChangedEvent(EventHandler<RobotStateChangedEventArgs> changed)
         {
             // The first handler subscribes to both sources; later ones get the current state at
-            // once.
-            if (!IsSubscribed())
+            // once. The handler is added first, so the state derived from the sources' first
+            // values reaches it.
+            bool subscribed = IsSubscribed();
+            _robotStateChanged += changed;
+            if (!subscribed)
             {
                 _connection.Paint.CycleState.AddHandlerToChangedEvent(CycleStateChanged);
                 _connection.Rapid.AddHandlerToChangedEvent(ExecutionStateChanged);
@@ -63,8 +70,6 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint
             {
                 changed(this, new RobotStateChangedEventArgs(_robotstateState));
             }
-
-            _robotStateChanged += changed;
         }
     
         public void RemoveHandlerToChangedEvent(EventHandler<RobotStateChangedEventArgs> changed) 
@@ -80,16 +85,22 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint
 
         private void ExecutionStateChanged(object sender, ExecutionStateEventArgs e)
         {
-          _executionState = e.State;
-          _skipExecutionStateChanged = false;
-          UpdateState();
+          lock (_lock)
+          {
+            _executionState = e.State;
+            _skipExecutionStateChanged = false;
+            UpdateState();
+          }
         }
 
         private void CycleStateChanged(object sender, CyclestateChangedEventArgs e)
         {
-            _cyclestateState = e.State;
-            _skipCycleStateChanged = false;
-            UpdateState();
+            lock (_lock)
+            {
+                _cyclestateState = e.State;
+                _skipCycleStateChanged = false;
+                UpdateState();
+            }
         }
 
         private void UpdateState()
@@ -101,14 +112,12 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint
                 return;
             }
 
-            // Inhibited overrides any execution state; this path sets Disabled but fires no change
-            // event.
+            // Inhibited overrides any execution state.
             if (_cyclestateState == CyclestateState.Inhibited)
             {
                 _robotstateState = RobotstateState.Disabled;
-                return;
             }
-            switch (_executionState)
+            else switch (_executionState)
             {
                 // Unknown execution leaves the current robot state as it was.
                 case ExecutionState.Unkown:
