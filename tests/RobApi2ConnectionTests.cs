@@ -50,11 +50,15 @@ namespace Tests
             signal.Value = "6";
             Assert.Equal(6.0, _f.Robot.IOSystem.GetSignal("A1Brush").Value);
 
+            IoSignal table = _connection.IoSystem.GetIoSignal("A1BrushTable");
+            _f.Robot.IOSystem.GetSignal("A1BrushTable").Value = 5;
             Events<string> changes = new Events<string>();
             signal.Changed += (sender, e) => changes.Add(e.Value);
+            table.Changed += (sender, e) => { };
             _f.Robot.IOSystem.GetSignal("A1Brush").Value = 9;
             changes.Wait(v => v == "9");
             Assert.Equal("9", signal.Value);
+            Assert.Equal("5", table.Value);
         }
 
         [Fact]

@@ -83,11 +83,10 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.IoSystem
 
             var resources = GetResourcesList(resourceState);
 
-            // Events that contain no signal state change are ignored and do not set the initial
-            // value flag.
+            // Events that contain no signal state change are ignored; only an event that holds
+            // this signal sets the initial value flag.
             if (resources.Count() > 0)
             {
-                SetInitialValueFlag();
                 Logger.LogDebugMessage("SubscriptionCallBack", String.Format(" {0} -> {1}", this.GetType().Name, resources.Count()));
 
                 // Parsing and handlers run on the thread pool so the subscription thread is not
@@ -101,6 +100,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.IoSystem
                         if (x != null)
                         {
                             _value = x.GetResourceProperty("lvalue").Value;
+                            SetInitialValueFlag();
                             FireChangedEvent();
                         }
                     }
