@@ -186,6 +186,11 @@ namespace Tests
             _f.Robot.UAS.CurrentUser = IRC5.UAS.User.None;
             Assert.True(_f.Paint.MotorsOff());
             values.Wait(v => v == "42 admin");
+
+            // A change while the subscription is open: the next command goes through at once.
+            _f.Robot.RCP.CID = 7;
+            _f.Robot.UAS.CurrentUser = new IRC5.UAS.User("operator", "secret");
+            Assert.True(_f.Paint.MotorsOn());
         }
     }
 }

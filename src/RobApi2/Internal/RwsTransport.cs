@@ -390,12 +390,13 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Internal
             Log.Msg(Log.Severity.Minimal, "RwsTranpsort::Impersonate", String.Format("_uidToImpersonate = {0}", _uidToImpersonate));
             Dictionary<string, string> parameterList = new Dictionary<string, string>();
             parameterList.Add("uid", _uidToImpersonate.ToString());
-            TransportResult result = Post("users?action=impersonate", parameterList);
-
-            if (!result.IsSuccessStatusCode)
+            using (TransportResult result = Post("users?action=impersonate", parameterList))
             {
-                _impersonated = false;
-                throw new RobApi2Exception("not possible to impersonate");
+                if (!result.IsSuccessStatusCode)
+                {
+                    _impersonated = false;
+                    throw new RobApi2Exception("not possible to impersonate");
+                }
             }
 
             SetConnectionState(RobApi2ConnectionState.Impersonated);
