@@ -43,7 +43,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5
             Configuration = new Configuration.Configuration(Folder);
             IOSystem = new IOSystem.IOSystem(Configuration);
             Rapid = new Rapid.Rapid(Configuration, Path.Combine(Folder, "RAPID"));
-            FileServices = new FileServices();
+            FileServices = new FileServices(Folder);
             FileSystem = new FileSystemHelper(this);
             WebService = new ControllerWebService(this);
             Host = "127.0.0.1:" + WebService.Port;

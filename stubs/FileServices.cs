@@ -1,5 +1,6 @@
 // Stand-in for the controller SDK's file services: the controller's files are the files of the
-// folder the stand-in controller was created on.
+// folder the stand-in controller was created on. A path in the controller's own form, HOME:/...,
+// is taken in that folder's HOME.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -11,12 +12,24 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices
     public class FileServices
     {
         private readonly Dictionary<string, File> _files = new Dictionary<string, File>();
+        private readonly string _folder;
+
+        public FileServices(string folder)
+        {
+            _folder = folder;
+        }
+
+        private string Resolve(string path)
+        {
+            return path.StartsWith("HOME:", StringComparison.Ordinal) ? _folder + "/HOME" + path.Substring(5) : path;
+        }
 
         /// <summary>
         /// One File object a path, so a change written through one reaches every holder.
         /// </summary>
         public File GetFile(string path)
         {
+            path = Resolve(path);
             lock (_files)
             {
                 File file;
@@ -31,6 +44,7 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices
 
         public IEnumerable<FileInfo> GetFiles(string folder, string pattern)
         {
+            folder = Resolve(folder);
             if (!Directory.Exists(folder))
             {
                 return new FileInfo[0];
@@ -40,11 +54,12 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices
 
         public void DeleteFile(string path)
         {
-            System.IO.File.Delete(path);
+            System.IO.File.Delete(Resolve(path));
         }
 
         public Stream Get(string path)
         {
+            path = Resolve(path);
             if (!System.IO.File.Exists(path))
             {
                 throw new Exception("S_errno_ENOENT (code=550)");

@@ -102,6 +102,10 @@ namespace Tests
             Assert.False(File.Exists(hood.Path));
             Assert.DoesNotContain(_unit.Programs, p => p.Index == 2);
             Assert.DoesNotContain("Hood", File.ReadAllText(_f.Folder + "/HOME/Mappings/ProgramAlias.txt"));
+
+            File.WriteAllText(_f.Folder + "/HOME/Programs/Door.mod", "MODULE Door\nENDMODULE\n");
+            _unit.DeleteProgram(_unit.GetProgram(7));
+            Assert.False(File.Exists(_f.Folder + "/HOME/Programs/Door.mod"));
         }
 
         [Fact]
