@@ -19,7 +19,7 @@ namespace PaintExample
             using (IRC5.Controller robot = new IRC5.Controller(folder, "operator", "secret"))
             {
                 Controller paint = new Controllers().GetController(robot);
-                Console.WriteLine("Execution state: " + paint.ExecutionState);
+                paint.ExecutionStateChanged += (sender, state) => Console.WriteLine("Execution state: " + state);
                 MechanicalUnit unit = paint.ActiveMechanicalUnit;
                 Console.WriteLine("Active unit: " + unit.Name);
                 foreach (var program in unit.Programs)
@@ -36,11 +36,8 @@ namespace PaintExample
                 }
                 Console.WriteLine("MotorsOn: " + paint.MotorsOn());
                 Console.WriteLine("JobQueue.Append(1, 2): " + paint.JobQueue.Append(1, 2));
-                Console.WriteLine("Job queue: " + paint.JobQueue.Queue.Count() + " job(s)");
-                foreach (var job in paint.JobQueue.Queue)
-                {
-                    Console.WriteLine("  job " + job.ID + ": " + job.Program.Name + ", " + job.Material.Name);
-                }
+                IRC5.ReceivedAction sent = robot.WebService.Commands.Last();
+                Console.WriteLine("Command received: " + sent.Name + " (" + string.Join(", ", sent.Arguments) + ")");
             }
             Directory.Delete(folder, true);
             return 0;

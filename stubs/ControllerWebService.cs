@@ -1,7 +1,9 @@
-// Stand-in for the controller's web service (a device, not here): HTTP and the change websocket
-// of ../shared/PROTOCOL.md on WebSocketSharp's HttpServer, bound to 127.0.0.1. Signals and RAPID
-// execution are the stand-in controller's own; the paint state is what the caller sets. Commands
-// and the cleaning device's actions are kept as they arrive, for the caller to read.
+// Stand-in for the controller's web service (a device, not here): the XHTML resources and the
+// change websocket that src/RobApi2 reads (signals, RAPID execution, paint state, commands,
+// mastership, users, subscriptions, /poll) on WebSocketSharp's HttpServer, bound to 127.0.0.1.
+// Signals and RAPID execution are the stand-in controller's own; the paint state is what the
+// caller sets. Commands and the cleaning device's actions are kept as they arrive, for the caller
+// to read.
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;

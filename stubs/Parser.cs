@@ -1,5 +1,5 @@
 // Stand-in for the maker's web-service parser library: XHTMLAppStateParser turns the XHTML that
-// the controller's web service sends (../shared/PROTOCOL.md) into an AppState. Only the members
+// the controller's web service sends into an AppState. Only the members
 // src/RobApi2 calls are here.
 using System;
 using System.Collections.Generic;
