@@ -4,6 +4,7 @@ using DRAVEVIO.Robotics.RobApi2.Parser;
 using DRAVEVIO.Robotics.RobApi2.Parser.Forms;
 using System;
 using System.Runtime.CompilerServices;
+using System.Threading;
 
 namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2
 {
@@ -44,11 +45,13 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2
 						// add tries the subscription again.
 						_isSubscribed = SetupEvent();
 					}
-					catch
+					catch (Exception ex)
 					{
 						// On a thrown setup error the handler is taken back out so it is not left
-						// waiting for events that will never come.
+						// waiting for events that will never come, and the caller is told.
 						_changedHandlers -= changed;
+						Log.Exception(ex);
+						throw;
 					}
 				}
 				else
@@ -60,7 +63,9 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2
 		public virtual void RemoveHandlerToChangedEvent(EventHandler<TResourceEvent> changed)
 		{
 			bool removeEvent;
-			lock (_removeEventLock)
+			// The same lock as the add, so a removal cannot tear down a subscription that an add
+			// is setting up or has just kept for its handler.
+			lock (_setupEventLock)
 			{
 				// Records whether any handler was registered before this removal, so removing an
 				// unknown handler from an empty list does not tear down the subscription.
@@ -102,7 +107,8 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2
 		private bool _isSubscribed;
 		private bool _hasInitialValue;
 		private object _setupEventLock = new object();
-		private object _removeEventLock = new object();
+		private long _eventNumber;
+		private long _newestEventNumber;
 		#endregion
 		#region Constructors
 
@@ -135,6 +141,27 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2
 			{
 				_hasInitialValue = true;
 			}
+		}
+		/// <summary>
+		/// Numbers a subscription event in the order the subscription delivered it.
+		/// </summary>
+		protected long NextEventNumber()
+		{
+			return Interlocked.Increment(ref _eventNumber);
+		}
+		/// <summary>
+		/// False when a later event has been applied already: the pool runs the work items of
+		/// events in any order, and an older one must not overwrite a newer value. Called under
+		/// the lock that guards the cached value.
+		/// </summary>
+		protected bool IsNewestEvent(long eventNumber)
+		{
+			if (eventNumber < _newestEventNumber)
+			{
+				return false;
+			}
+			_newestEventNumber = eventNumber;
+			return true;
 		}
 
 		#endregion
@@ -249,10 +276,12 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2
 		}
 		protected virtual void FireChangedEvent()
 		{
-			if (_changedHandlers != null)
+			// Read once, so a last handler removed on another thread cannot null it in between.
+			var changedHandlers = _changedHandlers;
+			if (changedHandlers != null)
 			{
 				// Event args are built at fire time, so they hold the values parsed last.
-				_changedHandlers(this, GetEventArgs());
+				changedHandlers(this, GetEventArgs());
 			}
 		}
 		#endregion

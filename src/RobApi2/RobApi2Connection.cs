@@ -121,12 +121,14 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2
         void _transport_ConnectionChanged(object sender, ConnectionChangedEventArgs e)
         {
             // Handlers run on a pool thread so the transport is not blocked by them; they may run
-            // after the last handler was removed, in which case the null check skips them.
+            // after the last handler was removed, in which case the null check skips them. The
+            // field is read once, so a removal in between cannot null it.
             ThreadPool.QueueUserWorkItem((_) =>
                 {
-                    if (_connectionChanged != null)
+                    var connectionChanged = _connectionChanged;
+                    if (connectionChanged != null)
                     {
-                        _connectionChanged(this, e);
+                        connectionChanged(this, e);
                     }
                 });
 

@@ -293,11 +293,13 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Internal
 
         private void KeepAliveTimerCallback(object state)
         {
-            if (_websocket != null)
+            // Read once, so a close that clears the field in between cannot null it.
+            var websocket = _websocket;
+            if (websocket != null)
             {
                 // IsAlive is read only for its side effect: WebSocketSharp sends a ping to test
                 // the connection.
-                _ = _websocket.IsAlive;
+                _ = websocket.IsAlive;
                 _keepAliveTimer.Change(_timeoutInMilliseconds, Timeout.Infinite);
                 return;
             }
@@ -417,8 +419,12 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Internal
                     // socket URL needs the host, and the group must exist before polling.
                     if (string.IsNullOrEmpty(_subscriptionGrup))
                     {
+                        // The socket is opened only when the group was created.
                         result = InitialSubscribe(httpEventSubscription);
-                        InitWebsocketPoll();
+                        if (result)
+                        {
+                            InitWebsocketPoll();
+                        }
                     }
                     else
                     {

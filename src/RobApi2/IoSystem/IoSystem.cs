@@ -14,6 +14,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.IoSystem
     {
         private DRAVEVIO.Robotics.RobApi2.Parser.Resource _resource;
         private string _value;
+        private object _lock = new object();
 
         public event EventHandler<IoSignalChangedEventArgs> Changed
         {
@@ -90,7 +91,9 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.IoSystem
                 Logger.LogDebugMessage("SubscriptionCallBack", String.Format(" {0} -> {1}", this.GetType().Name, resources.Count()));
 
                 // Parsing and handlers run on the thread pool so the subscription thread is not
-                // blocked; errors are only logged.
+                // blocked; errors are only logged. An event that a later one has overtaken is
+                // dropped, so the last value the controller sent stays.
+                long eventNumber = NextEventNumber();
                 System.Threading.ThreadPool.QueueUserWorkItem(_ =>
                 {
                     try
@@ -99,9 +102,16 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.IoSystem
 
                         if (x != null)
                         {
-                            _value = x.GetResourceProperty("lvalue").Value;
-                            SetInitialValueFlag();
-                            FireChangedEvent();
+                            lock (_lock)
+                            {
+                                if (!IsNewestEvent(eventNumber))
+                                {
+                                    return;
+                                }
+                                _value = x.GetResourceProperty("lvalue").Value;
+                                SetInitialValueFlag();
+                                FireChangedEvent();
+                            }
                         }
                     }
                     catch (Exception ex)

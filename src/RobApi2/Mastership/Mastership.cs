@@ -25,7 +25,8 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Mastership
         {
             _transport = transport;
 
-            _mastershipResources = new Lazy<IEnumerable<MastershipResource>>(SetupMastershipResource);
+            // A failed fetch is not cached, so the next access tries again.
+            _mastershipResources = new Lazy<IEnumerable<MastershipResource>>(SetupMastershipResource, LazyThreadSafetyMode.PublicationOnly);
         }
 
 
@@ -128,6 +129,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Mastership
     {
         private DRAVEVIO.Robotics.RobApi2.Parser.Resource _resource;
         private Lazy<ResourceState> _resourceState;
+        private object _lock = new object();
 
 
         public event EventHandler<MastershipResourceEventArgs> Changed
@@ -162,7 +164,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Mastership
 
             _instanceName = _resource.InstanceName;
 
-            _resourceState = new Lazy<ResourceState>(SetupResourceState);
+            _resourceState = new Lazy<ResourceState>(SetupResourceState, LazyThreadSafetyMode.PublicationOnly);
         }
 
 
@@ -263,8 +265,8 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Mastership
 
 
         /// <summary>
-        /// Any GET failure is logged and rethrown, and Lazy caches that exception for every later
-        /// event add or remove.
+        /// Any GET failure is logged and rethrown; Lazy does not cache it, so the next event add or
+        /// remove tries again.
         /// </summary>
         ResourceState SetupResourceState()
         {
@@ -289,8 +291,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Mastership
             DRAVEVIO.Robotics.RobApi2.Parser.State state = data.State;
             ResourceState resourceState = state as ResourceState;
 
-            // The filter only decides whether to act; the values are then read from the first
-            // resource in the event.
+            // The values are read from the first mastership value in the event.
             var mastershipResource = resourceState.Resources.Where(r => r.TypeName.Equals("msh-resource-value",
                 StringComparison.OrdinalIgnoreCase));
 
@@ -300,61 +301,70 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Mastership
                 Logger.LogDebugMessage("SubscriptionCallBack", String.Format(" {0} -> {1}", this.GetType().Name, mastershipResource.Count()));
 
                 // Runs on the thread pool so the subscription thread stays free; a missing
-                // property resets its field to the default.
+                // property resets its field to the default. An event that a later one has
+                // overtaken is dropped.
+                long eventNumber = NextEventNumber();
                 System.Threading.ThreadPool.QueueUserWorkItem(_ =>
                     {
                         try
                         {
-                            var resource = resourceState.Resources.FirstOrDefault();
+                            var resource = mastershipResource.FirstOrDefault();
 
                             if (resource != null)
                             {
-                                if (resource.HasResourceProperty("holdmastership"))
+                                lock (_lock)
                                 {
-                                    _holdmastershipValue = resource.GetResourceProperty("holdmastership").Value;
-                                }
-                                else
-                                {
-                                    _holdmastershipValue = "0";
-                                }
+                                    if (!IsNewestEvent(eventNumber))
+                                    {
+                                        return;
+                                    }
+                                    if (resource.HasResourceProperty("holdmastership"))
+                                    {
+                                        _holdmastershipValue = resource.GetResourceProperty("holdmastership").Value;
+                                    }
+                                    else
+                                    {
+                                        _holdmastershipValue = "0";
+                                    }
 
-                                if (resource.HasResourceProperty("uid"))
-                                {
-                                    _uidValue = resource.GetResourceProperty("uid").Value;
-                                }
-                                else
-                                {
-                                    _uidValue = "-1";
-                                }
+                                    if (resource.HasResourceProperty("uid"))
+                                    {
+                                        _uidValue = resource.GetResourceProperty("uid").Value;
+                                    }
+                                    else
+                                    {
+                                        _uidValue = "-1";
+                                    }
 
-                                if (resource.HasResourceProperty("location"))
-                                {
-                                    _locationValue = resource.GetResourceProperty("location").Value;
-                                }
-                                else
-                                {
-                                    _locationValue = string.Empty;
-                                }
+                                    if (resource.HasResourceProperty("location"))
+                                    {
+                                        _locationValue = resource.GetResourceProperty("location").Value;
+                                    }
+                                    else
+                                    {
+                                        _locationValue = string.Empty;
+                                    }
 
-                                if (resource.HasResourceProperty("alias"))
-                                {
-                                    _aliasValue = resource.GetResourceProperty("alias").Value;
-                                }
-                                else
-                                {
-                                    _aliasValue = string.Empty;
-                                }
+                                    if (resource.HasResourceProperty("alias"))
+                                    {
+                                        _aliasValue = resource.GetResourceProperty("alias").Value;
+                                    }
+                                    else
+                                    {
+                                        _aliasValue = string.Empty;
+                                    }
 
-                                if (resource.HasResourceProperty("application"))
-                                {
-                                    _applicationValue = resource.GetResourceProperty("application").Value;
-                                }
-                                else
-                                {
-                                    _applicationValue = string.Empty;
-                                }
+                                    if (resource.HasResourceProperty("application"))
+                                    {
+                                        _applicationValue = resource.GetResourceProperty("application").Value;
+                                    }
+                                    else
+                                    {
+                                        _applicationValue = string.Empty;
+                                    }
 
-                                FireChangedEvent();
+                                    FireChangedEvent();
+                                }
                             }
                         }
                         catch (Exception ex)

@@ -30,7 +30,8 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint
         {
             if(IsSubscribed() && HasInitialValue())
             {
-                // Copies the list so that callers are not affected by later updates.
+                // Copies the list so that callers are not affected by later updates. A list, once
+                // stored, is never changed: an update stores a new one.
                 return _cavityItems.ToList();
             }
 
@@ -53,8 +54,8 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint
 
             lock (_lock)
             {
-                // The field is replaced under the lock but returned outside it, so the caller
-                // holds the very list that the callback clears and refills.
+                // The field is replaced under the lock; the callback replaces it too, so the list
+                // returned here is not changed under the caller.
                 _cavityItems = ResourceStateToCavityItem(state);
             }
 
@@ -89,21 +90,26 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint
 
             if (resources.Count() > 0)
             {
-                SetInitialValueFlag();
                 Logger.LogDebugMessage("SubscriptionCallBack", String.Format(" {0} -> {1}", this.GetType().Name, resources.Count()));
 
+                long eventNumber = NextEventNumber();
                 System.Threading.ThreadPool.QueueUserWorkItem(_ =>
                 {
                     try
                     {
                         var list = ResourceStateToCavityItem(resourceState);
 
-                        // Clears and refills in place under the lock, so readers never see a
-                        // half-filled list from this path.
+                        // Replaces the list under the lock, so readers never see a half-filled
+                        // list; an event that a later one has overtaken is dropped, and the initial
+                        // value counts only once the list is stored.
                         lock (_lock)
                         {
-                            _cavityItems.Clear();
-                            _cavityItems.AddRange(list);
+                            if (!IsNewestEvent(eventNumber))
+                            {
+                                return;
+                            }
+                            _cavityItems = list;
+                            SetInitialValueFlag();
                         }
 
                         FireChangedEvent();

@@ -71,17 +71,24 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint
             IEnumerable<Resource> list = GetResourcesList(resourceState);
             if (list.Count() > 0)
             {
-                SetInitialValueFlag();
                 Logger.LogDebugMessage("SubscriptionCallBack", string.Format(" {0} -> {1}", this.GetType().Name, list.Count()));
 
+                // An event that a later one has overtaken is dropped, and the initial value counts
+                // only once the state is stored.
+                long eventNumber = NextEventNumber();
                 ThreadPool.QueueUserWorkItem(_ =>
                 {
                     try
                     {
                         lock (_lock)
                         {
+                            if (!IsNewestEvent(eventNumber))
+                            {
+                                return;
+                            }
                             // The first cyclestate resource wins when there are several.
                             _state = GetCyclestateState(list.FirstOrDefault());
+                            SetInitialValueFlag();
                         }
                         FireChangedEvent();
                     }

@@ -41,8 +41,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint
         {
             get
             {
-                // Relies on the callback having set the item before the initial-value flag is read
-                // here.
+                // The callback sets the initial-value flag only after it has stored the item.
                 if (IsSubscribed() && HasInitialValue())
                     return _mcEngineStateItem.State;
                 else
@@ -77,9 +76,9 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint
                     _mcEngineStateItem = ResourceStateToMcEngineStateItem(resourceState);
                 }
             }
-            // If the reply was null the previous item is returned, and on the first read that item
-            // is still null and this throws.
-            return _mcEngineStateItem.State;
+            // If the reply was null the previous item is returned; with none yet the state is
+            // Uninitialized.
+            return _mcEngineStateItem != null ? _mcEngineStateItem.State : McEnginestateId.Uninitialized;
         }
 
         /// <summary>
@@ -118,17 +117,23 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint
 
             if (resources.Count() > 0)
             {
-                SetInitialValueFlag();
                 Logger.LogDebugMessage("SubscriptionCallBack", string.Format(" {0} -> {1}", GetType().Name, resources.Count()));
                 // Parsing and event firing run on a pool thread; failures are logged and the event
-                // is not fired.
+                // is not fired. An event that a later one has overtaken is dropped, and the
+                // initial value counts only once the item is stored.
+                long eventNumber = NextEventNumber();
                 ThreadPool.QueueUserWorkItem((_) =>
                     {
                         try
                         {
                             lock (_lock)
                             {
+                                if (!IsNewestEvent(eventNumber))
+                                {
+                                    return;
+                                }
                                  _mcEngineStateItem = ResourceStateToMcEngineStateItem(resourceState);
+                                SetInitialValueFlag();
                             }
                             // Fired outside the lock so handlers that read State do not run while
                             // holding it.

@@ -15,6 +15,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint
   {
     private string _url = "/rw/paint/queue";
     private List<QueueEntry> _queueEntries = new List<QueueEntry>();
+    private object _lock = new object();
 
     internal Queue(RwsTransport transport) : base(transport) { }
 
@@ -24,7 +25,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint
       // is fetched and the cache replaced.
       if (IsSubscribed() && HasInitialValue())
       {
-        // Returns a copy so callers never iterate the list while the callback thread refills it.
+        // Returns a copy; a list, once stored, is never changed: an update stores a new one.
         return _queueEntries.ToList<QueueEntry>();
       }
       else
@@ -37,9 +38,8 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint
     {
       var data = GetAppState();
       var resourceState = data.State as ResourceState;
-      lock (_queueEntries)
+      lock (_lock)
       {
-        // The field is swapped for a new list here, so the lock is taken on the old instance.
         _queueEntries = ResourceStateToQueueEntries(resourceState);
       }
       return _queueEntries;
@@ -90,22 +90,27 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint
 
       if (list.Count() > 0)
       {
-        SetInitialValueFlag();
         Logger.LogDebugMessage("SubscriptionCallBack", string.Format(" {0} -> {1}", GetType().Name, list.Count()));
 
         // Parsing and the changed event run on the thread pool so the transport callback returns
         // quickly; failures are logged, not rethrown.
+        long eventNumber = NextEventNumber();
         ThreadPool.QueueUserWorkItem(_ =>
         {
           try
           {
             var localQueueEntries = ResourceStateToQueueEntries(resourceState);
-            lock (_queueEntries)
+            lock (_lock)
             {
-              // Cleared and refilled in place under the lock, so readers holding the same instance
-              // see either the old or the new contents.
-              _queueEntries.Clear();
-              _queueEntries.AddRange(localQueueEntries);
+              // Replaced under the lock, so readers see either the old or the new list; an event
+              // that a later one has overtaken is dropped, and the initial value counts only once
+              // the list is stored.
+              if (!IsNewestEvent(eventNumber))
+              {
+                return;
+              }
+              _queueEntries = localQueueEntries;
+              SetInitialValueFlag();
             }
             FireChangedEvent();
           }

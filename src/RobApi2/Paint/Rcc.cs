@@ -223,15 +223,24 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint
 			// Notifications without an rcc_device resource are ignored and fire no event.
 			if (resources.Count() > 0)
 			{
-				SetInitialValueFlag();
 				Logger.LogDebugMessage("SubscriptionCallBack", string.Format(" {0} -> {1}", this.GetType().Name, resources.Count()));
 				// Parsing and firing run on a pool thread, so handlers are called off the
-				// transport's callback thread and in no guaranteed order.
+				// transport's callback thread. An event that a later one has overtaken is dropped,
+				// and the initial value counts only once the values are stored.
+				long eventNumber = NextEventNumber();
 				System.Threading.ThreadPool.QueueUserWorkItem(delegate(Object obj)
 				{
 					try
 					{
-						ParseResourceStateProperties(resourceState);
+						lock (_lock)
+						{
+							if (!IsNewestEvent(eventNumber))
+							{
+								return;
+							}
+							ParseResourceStateProperties(resourceState);
+							SetInitialValueFlag();
+						}
 						FireChangedEvent();
 					}
 					catch (Exception exception)

@@ -16,6 +16,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Rapid
     {
         ExecutionState _state;
         string _url = @"/rw/rapid/execution";
+        object _lock = new object();
 
         internal Execution(RwsTransport transport)
             : base(transport)
@@ -56,16 +57,27 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Rapid
             // nor fire the changed event.
             if (resources.Count() > 0)
             {
-                SetInitialValueFlag();
                 Logger.LogDebugMessage("SubscriptionCallBack", string.Format(" {0} -> {1}", GetType().Name, resources.Count()));
                 // The parse and event run on a pool thread so the subscription callback returns at
-                // once; exceptions there are only logged, as nothing would catch them.
+                // once; exceptions there are only logged, as nothing would catch them. An event
+                // that a later one has overtaken is dropped, and the initial value counts only once
+                // the state is stored.
+                long eventNumber = NextEventNumber();
                 ThreadPool.QueueUserWorkItem((_) =>
                 {
                     try
                     {
-                        _state = ResourceToExecutionState(resourceState);
-                        FireChangedEvent();
+                        ExecutionState state = ResourceToExecutionState(resourceState);
+                        lock (_lock)
+                        {
+                            if (!IsNewestEvent(eventNumber))
+                            {
+                                return;
+                            }
+                            _state = state;
+                            SetInitialValueFlag();
+                            FireChangedEvent();
+                        }
                     }
                     catch (Exception ex)
                     {
