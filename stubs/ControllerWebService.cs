@@ -48,7 +48,6 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5
         /// </summary>
         private const string SessionCookie = "ABBCX";
         private const int PageSize = 20;
-        private const int CommandTime = 100;
         private static readonly XNamespace X = "http://www.w3.org/1999/xhtml";
         private static readonly string[] RccForms = { "dock", "undock", "move_hammer", "clean_all", "clean_current", "clean_cancel", "calibrate", "clean_range" };
         private static readonly string[] Domains = { "cfg", "motion", "rapid" };
@@ -157,6 +156,12 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5
             }
             Push("rw/paint/rcc", Rcc());
         }
+
+        /// <summary>
+        /// How long, in ms, a command's result comes after the answer to its send; a negative
+        /// time makes the result come that long before the answer.
+        /// </summary>
+        public int CommandTime { get; set; } = 100;
 
         public string IpsAddress
         {
@@ -651,8 +656,8 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5
         }
 
         /// <summary>
-        /// Keeps the command and answers its serial; a moment after that answer is out, adds the
-        /// command's result to the list and pushes it.
+        /// Keeps the command and answers its serial; CommandTime after that answer is out (or before
+        /// it), adds the command's result to the list and pushes it.
         /// </summary>
         private string Send(NameValueCollection form, ref Action after)
         {
@@ -669,8 +674,9 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5
                 result = new Dictionary<string, string> { { "serial", (++_nextSerial).ToString() }, { "result", set.Key.ToString() }, { "data", set.Value ?? string.Empty } };
             }
             // The controller takes a moment to carry a command out; its result comes after the
-            // answer, once the client can be waiting for it.
-            after = () => System.Threading.Tasks.Task.Delay(CommandTime).ContinueWith(_ =>
+            // answer, once the client can be waiting for it, or before it for a negative time.
+            int time = CommandTime;
+            Action report = () =>
             {
                 lock (_lock)
                 {
@@ -681,7 +687,16 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5
                     }
                 }
                 Push("rw/paint/command", new[] { CommandResult(result) });
-            });
+            };
+            if (time < 0)
+            {
+                report();
+                System.Threading.Thread.Sleep(-time);
+            }
+            else
+            {
+                after = () => System.Threading.Tasks.Task.Delay(time).ContinueWith(_ => report());
+            }
             return Page("/rw/paint/command", null, null, new[] { R("paint-command-serial", "serial", "/rw/paint/command", new[] { P("serial", result["serial"]) }) }, null);
         }
 

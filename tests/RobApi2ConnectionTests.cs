@@ -95,12 +95,43 @@ namespace Tests
         }
 
         [Fact]
+        public void CommandsWithSingleExecutionAndEarlyResults()
+        {
+            Command command = _connection.Paint.Command;
+            IRC5.ControllerWebService service = _f.Robot.WebService;
+            try
+            {
+                // A result that comes before the answer to the send is still matched.
+                service.CommandTime = -300;
+                Assert.True(command.ExecuteCommand(CommandId.GetAccumulatedVolume, 1000).Success);
+
+                // A plain command that ends while a single-only one runs leaves the single-only
+                // one in force.
+                int count = service.Commands.Count;
+                service.CommandTime = 300;
+                System.Threading.Tasks.Task<CommandResult> plain = System.Threading.Tasks.Task.Run(() => command.ExecuteCommand(CommandId.GetAccumulatedVolume, 5000));
+                Assert.True(ControllerFixture.Until(() => service.Commands.Count > count));
+                service.CommandTime = 3000;
+                System.Threading.Tasks.Task<CommandResult> single = System.Threading.Tasks.Task.Run(() => command.ExecuteCommand(true, CommandId.GetCbsState, 5000));
+                Assert.True(ControllerFixture.Until(() => service.Commands.Count > count + 1));
+                Assert.True(plain.Result.Success);
+                Assert.Equal(CommandResultCode.SingleCommandExecutionOnly, command.ExecuteCommand(CommandId.GetAccumulatedVolume, 5000).Result);
+                Assert.True(single.Result.Success);
+            }
+            finally
+            {
+                service.CommandTime = 100;
+            }
+        }
+
+        [Fact]
         public void ConnectionChangesAreReported()
         {
             Events<RobApi2ConnectionState> states = new Events<RobApi2ConnectionState>();
             _connection.ConnectionChanged += (sender, e) => states.Add(e.ConnectionState);
             Assert.NotEqual(ExecutionState.Unkown, _connection.Rapid.ExecutionState);
             states.Wait(s => s == RobApi2ConnectionState.StatlessConnected);
+
         }
 
         [Fact]

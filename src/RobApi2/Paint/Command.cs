@@ -87,7 +87,8 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint
         public IEnumerable<CommandResult> GetCommandResults()
         {
             // Uses the cached list only after a subscription callback has filled it; otherwise it
-            // polls the controller.
+            // polls the controller. A list, once stored, is never changed: an update stores a new
+            // one.
             if (IsSubscribed() && HasInitialValue())
             {
                 return _commandResults.ToList();
@@ -99,9 +100,9 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint
         public CommandResult GetCommandResult(int no)
         {
             IEnumerable<CommandResult> list = GetCommandResults();
-            // Throws if any result carries a non-numeric serial, including the empty serial of a
-            // resource without one.
-            return list.Where(s => int.Parse(s.Serial) == no).FirstOrDefault();
+            // A result with a non-numeric serial, such as the empty serial of a resource without
+            // one, matches no number.
+            return list.Where(s => int.TryParse(s.Serial, out int serial) && serial == no).FirstOrDefault();
         }
 
         private List<CommandResult> GetCommandResultList()
@@ -144,11 +145,12 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint
             // initial value nor fire the event.
             if (resourcesList.Count() > 0)
             {
-                SetInitialValueFlag();
                 Logger.LogDebugMessage("SubscriptionCallBack", string.Format(" {0} -> {1}", this.GetType().Name, resourcesList.Count()));
 
                 // Parsing and firing run on the thread pool, away from the subscription callback
-                // thread.
+                // thread. An event that a later one has overtaken is dropped, and the initial value
+                // counts only once the list is stored.
+                long eventNumber = NextEventNumber();
                 ThreadPool.QueueUserWorkItem(_ =>
                 {
                     try
@@ -156,8 +158,12 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint
                         List<CommandResult> result = ResourceStateToCommandResult(resourceState);
                         lock (_lock)
                         {
-                            _commandResults.Clear();
-                            _commandResults.AddRange(result);
+                            if (!IsNewestEvent(eventNumber))
+                            {
+                                return;
+                            }
+                            _commandResults = result;
+                            SetInitialValueFlag();
                         }
 
                         FireChangedEvent();
@@ -258,19 +264,20 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint
                         ResourceState resourceState = appState.State as ResourceState;
                         Resource resource = resourceState.Resources.Where(x => x.TypeName.Equals("paint-command-serial")).FirstOrDefault();
                         string serial = resource.GetResourceProperty("serial").Value;
-                        AutoResetEvent autoResetEvent = new AutoResetEvent(false);
+                        using AutoResetEvent autoResetEvent = new AutoResetEvent(false);
                         var request = new Data
                         {
                             Event = autoResetEvent,
                             SerialId = serial
                         };
 
-                        // The entry is added only after the PUT returns, so a result that arrives
-                        // before then goes unmatched and the wait times out.
+                        // The entry is added only after the PUT returns, so a result that arrived
+                        // before then is looked for in the results at hand.
                         lock (_commandsAwaitingResult)
                         {
                             _commandsAwaitingResult.Add(request);
                         }
+                        CheckCommandsWaitingForResult(GetCommandResults());
 
                         // Waits twice the transport timeout; with timeout 5000 the caller can
                         // block up to 10 seconds after the PUT.
@@ -286,6 +293,10 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint
                         }
                         else
                         {
+                            lock (_commandsAwaitingResult)
+                            {
+                                _commandsAwaitingResult.Remove(request);
+                            }
                             return new CommandResult(CommandResultCode.Timeout);
                         }
                     }
@@ -293,14 +304,17 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint
             }
             finally
             {
-                // The flag is cleared on every exit, even for a caller that did not set it.
+                // Only the call that set the flag clears it.
                 if (requestMaster) 
                 {
                     ReleaseMaster(); //Release mastership
                 }
-                lock (_lockObject)
+                if (singleCommandExecutionOnly)
                 {
-                    _singleCommandExecuting = false;
+                    lock (_lockObject)
+                    {
+                        _singleCommandExecuting = false;
+                    }
                 }
             }
 
@@ -320,7 +334,8 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint
 
             // While mastership is held through events, the request is skipped and nothing is
             // released afterwards.
-            if (ms != null && ms.Holdmastership)
+            // Without a rapid mastership resource there is nothing to request.
+            if (ms == null || ms.Holdmastership)
                 return false; // no need to gain controll, we have it via events.
 
             return ms.Request();
