@@ -158,6 +158,11 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5
         }
 
         /// <summary>
+        /// While set, every request is answered 503 Service Unavailable.
+        /// </summary>
+        public bool NotWorking { get; set; }
+
+        /// <summary>
         /// How long, in ms, a command's result comes after the answer to its send; a negative
         /// time makes the result come that long before the answer.
         /// </summary>
@@ -420,8 +425,8 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5
                 }
                 Session session = SignIn(request, response, e.User.Identity.Name);
                 Action after = null;
-                int status = 200;
-                string body = Route(method, path, action, query, form, session, ref status, ref after);
+                int status = NotWorking ? 503 : 200;
+                string body = NotWorking ? null : Route(method, path, action, query, form, session, ref status, ref after);
                 response.StatusCode = status;
                 if (body != null)
                 {

@@ -8,6 +8,7 @@ using DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2;
 using DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.IoSystem;
 using DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint;
 using DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Rapid;
+using DRAVEVIO.Robotics.Paint.Net.Http;
 using Xunit;
 using ExecutionState = DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Rapid.ExecutionState;
 using IRC5 = DRAVEVIO.Robotics.Paint.Controller.IRC5;
@@ -132,6 +133,20 @@ namespace Tests
             Assert.NotEqual(ExecutionState.Unkown, _connection.Rapid.ExecutionState);
             states.Wait(s => s == RobApi2ConnectionState.StatlessConnected);
 
+            // A controller that keeps answering that it is not working: the read and the
+            // subscription fail, and once it works again so does the connection.
+            IoSignal signal = _connection.IoSystem.GetIoSignal("A1Brush");
+            _f.Robot.WebService.NotWorking = true;
+            try
+            {
+                Assert.Throws<RobApiNotWorkingException>(() => _connection.Rapid.ExecutionState);
+                Assert.Throws<RobApiNotWorkingException>(() => signal.Changed += (sender, e) => { });
+            }
+            finally
+            {
+                _f.Robot.WebService.NotWorking = false;
+            }
+            Assert.NotEqual(ExecutionState.Unkown, _connection.Rapid.ExecutionState);
         }
 
         [Fact]

@@ -85,12 +85,21 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Internal
 
         /// <summary>
         /// forceRun redoes the logout and impersonation even when uid and user are unchanged. The
-        /// request methods use it to recover after RobApiNotWorkingException.
+        /// request methods use it to recover after RobApiNotWorkingException; a recovery whose own
+        /// logout or impersonation fails the same way starts no further one.
         /// </summary>
         private void SetImpersonateUid(uint uid, string user, string password, bool forceRun)
         {
+            if (forceRun && _recovering)
+            {
+                return;
+            }
             try
             {
+                if (forceRun)
+                {
+                    _recovering = true;
+                }
                 Log.Msg(Log.Severity.Minimal, "RwsTranpsort::SetImpersonateUid", String.Format("uid:{0}, user:{1}", uid, user));
                 if (forceRun || _uidToImpersonate != uid)
                 {
@@ -145,6 +154,13 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Internal
                 // state tries again.
                 _impersonated = false;
                 Log.Exception(ex);
+            }
+            finally
+            {
+                if (forceRun)
+                {
+                    _recovering = false;
+                }
             }
         }
 
@@ -441,34 +457,35 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Internal
 
         /// <summary>
         /// Keeps retrying every 5 s until an HTTP probe succeeds, the state is past
-        /// StatlessConnected and the subscription reconnects. It recurses with no limit, so each
-        /// failed try adds a stack frame.
+        /// StatlessConnected and the subscription reconnects, or the transport is disposed.
         /// </summary>
         private void ReconnectWebSocket()
         {
-            try
+            while (!_disposed)
             {
-                using (TransportResult transportResult = Get("/"))
+                try
                 {
-                    if (transportResult.IsSuccessStatusCode)
+                    using (TransportResult transportResult = Get("/"))
                     {
-                        // Pause after the probe, so that impersonation started by the probe's
-                        // state change can move the state past StatlessConnected.
-                        Thread.Sleep(500);
-                        if (_connectionState > RobApi2ConnectionState.StatlessConnected &&
-                            _subscription.Reconnect())
+                        if (transportResult.IsSuccessStatusCode)
                         {
-                            return;
+                            // Pause after the probe, so that impersonation started by the probe's
+                            // state change can move the state past StatlessConnected.
+                            Thread.Sleep(500);
+                            if (_connectionState > RobApi2ConnectionState.StatlessConnected &&
+                                _subscription.Reconnect())
+                            {
+                                return;
+                            }
                         }
                     }
                 }
+                catch (Exception ex)
+                {
+                    Logger.LogException(ex);
+                }
+                Thread.Sleep(_defaultTimeout);
             }
-            catch (Exception ex)
-            {
-                Logger.LogException(ex);
-            }
-            Thread.Sleep(_defaultTimeout);
-            ReconnectWebSocket();
         }
 
         private void SetConnectionState(RobApi2ConnectionState robApi2ConnectionState)
@@ -566,6 +583,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Internal
         private string _user;
         private string _password;
         private bool _impersonated;
+        private bool _recovering;
         private uint _uidToImpersonate;
     }
 }
