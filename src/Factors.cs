@@ -20,10 +20,10 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
         public override string ToString()
         {
             StringBuilder buffer = new StringBuilder();
-            // Only adds separators between entries, so the result holds Values.Count minus one
-            // commas and none of the factors.
+            // The entries, separated by commas.
             for (int i = 0; i < Values.Count; i++)
             {
+                buffer.Append(Values[i]);
                 if (i != Values.Count - 1)
                 {
                     buffer.Append(",");

@@ -290,8 +290,9 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
         /// </summary>
 		private void InitializeSignals(DRAVEVIO.Robotics.Paint.Controller.IRC5.Controller robotController)
 		{
-			// A failing lookup is logged and stops the rest, leaving the later signals null;
-			// members check for null before use.
+			// A failing lookup is logged and stops the rest, leaving the later signals null; the
+			// getters and events check for null before use, while setting Brake or Enabled throws
+			// without its signals, as in CbsSignals.
 			try
 			{
                 

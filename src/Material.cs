@@ -86,9 +86,8 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
         }
         public override int GetHashCode()
         {
-            // The hash code comes from object identity while Equals compares names, so equal
-            // materials can hash differently in sets and dictionaries.
-            return base.GetHashCode();
+            // From the name ignoring case, as Equals compares, so equal materials hash alike.
+            return StringComparer.OrdinalIgnoreCase.GetHashCode(Name);
         }
         Int32 IComparable.CompareTo( Object obj )
         {

@@ -202,11 +202,13 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
                     break;
             }
 
-            if (this._statusChanged != null)
+            // Read once, so a last subscriber that leaves before the pool runs cannot null it.
+            var statusChanged = this._statusChanged;
+            if (statusChanged != null)
             {
                 // Subscribers are notified on the thread pool so the engine-state callback is not
                 // blocked by their handlers.
-                ThreadPool.QueueUserWorkItem((_) => this._statusChanged(this, this.Status));
+                ThreadPool.QueueUserWorkItem((_) => statusChanged(this, this.Status));
             }
         }
         void task_ExecutionStateChanged(Task sender, Rapid.ExecutionState value)

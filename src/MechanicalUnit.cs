@@ -564,7 +564,8 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
                 Mapping map = PaintController.Mappings.Get("ProgramIndexFile");
                 if (map != null)
                 {
-                    path = map.Get(index);
+                    // Only the text before the first comma is the path, as in Programs.
+                    path = map.Get(index).Split(new char[] { ',' })[0];
                 }
                 // With no index mapping the path falls back to the bare name, e.g. index 7 gives
                 // "M7".

@@ -11,12 +11,13 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
         public SubscriptionData(string link, string value)
         {
             Link = link;
-            // For a null or empty value, Values stays null and Count is never set, so it is 0.
+            // For a null or empty value, Values stays null and Count is 0.
             // Trailing separators are trimmed first: "a;b;;" gives ["a","b"].
             if (!String.IsNullOrEmpty(value))
             {
                 string temp = value.TrimEnd(new char[] { ';' });
                  Values = temp.Split(new char[] { ';' });
+                Count = Values.Length;
             }
         }
     }

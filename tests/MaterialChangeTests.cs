@@ -30,6 +30,7 @@ namespace Tests
             Assert.Equal(new[] { 1, 2, 4 }, _change.Materials.Select(m => m.Index));
             Assert.Equal("White", _change.GetMaterial(4).Name);
             Assert.Null(_change.GetMaterial(3));
+            Assert.Single(new HashSet<Material> { _change.GetMaterial(4), _change.GetMaterial(4) });
             Assert.True(_change.IsIndexInUse(2));
             Assert.False(_change.IsIndexInUse(3));
             Assert.Equal(0, _change.GetUnusedIndex());

@@ -124,4 +124,32 @@ namespace Tests
             Assert.Equal(_unit.GetProgram(1), _unit.GetProgram(1));
         }
     }
+
+    /// <summary>
+    /// An index mapping line with a comma-separated suffix after the path.
+    /// </summary>
+    public class SuffixedProgramIndexFixture : ControllerFixture
+    {
+        protected override void Prepare(string folder)
+        {
+            File.WriteAllText(folder + "/HOME/Mappings/ProgramIndex.txt", "7,HOME:/Programs/Door.mod,1\n");
+        }
+    }
+
+    public class SuffixedProgramIndexTests : IClassFixture<SuffixedProgramIndexFixture>
+    {
+        private readonly MechanicalUnit _unit;
+
+        public SuffixedProgramIndexTests(SuffixedProgramIndexFixture f)
+        {
+            _unit = f.Paint.ActiveMechanicalUnit;
+        }
+
+        [Fact]
+        public void GetProgramTakesThePathBeforeTheSuffixAsProgramsDoes()
+        {
+            Assert.Equal("HOME:/Programs/Door.mod", _unit.Programs.Single(p => p.Index == 7).Path);
+            Assert.Equal("HOME:/Programs/Door.mod", _unit.GetProgram(7).Path);
+        }
+    }
 }
