@@ -676,10 +676,14 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
                             }
                         });
                         // This waits at most 5000 ms. If GetCavities throws or is slower than
-                        // that, data is still null and the new subscriber is called with null.
-                        ar.WaitOne(5000, false);
-                        
-                        value(data);
+                        // that, the new subscriber is not called here; it gets the list with the
+                        // next change. The handle is disposed once set; after a time-out the read
+                        // may still set it.
+                        if (ar.WaitOne(5000, false))
+                        {
+                            ar.Dispose();
+                            value(data);
+                        }
                     }
                 }
                 remove { _cavityChanged -= value; }
@@ -689,8 +693,9 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
             {
                 // The list is fetched again from the controller instead of being built from the
                 // event args.
-                if (_cavityChanged != null)
-                    _cavityChanged(Cavities);
+                var cavityChanged = _cavityChanged;
+                if (cavityChanged != null)
+                    cavityChanged(Cavities);
             }
 
 

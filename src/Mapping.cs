@@ -190,14 +190,17 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
                     return false;
                 }
                 // Every Set rewrites the whole file. The in-memory change stays even if the save
-                // fails.
-                if (mapping.ContainsKey(index))
+                // fails. The list is changed under the lock that Load takes.
+                lock (mapping)
                 {
-                    mapping[index] = value;
-                }
-                else
-                {
-                    mapping.Add(index, value);
+                    if (mapping.ContainsKey(index))
+                    {
+                        mapping[index] = value;
+                    }
+                    else
+                    {
+                        mapping.Add(index, value);
+                    }
                 }
                 return mapping.Save();
             }

@@ -611,7 +611,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
                         {
                             // The name is lowercased first, so only files named like m12.mod (any
                             // case) match, yielding index 12. Other files are ignored.
-                            System.Text.RegularExpressions.Match mProgram = System.Text.RegularExpressions.Regex.Match(fi.Name.ToLower(), @"(?-i)m(?<Index>\d+)\.mod");
+                            System.Text.RegularExpressions.Match mProgram = System.Text.RegularExpressions.Regex.Match(fi.Name.ToLower(), @"(?-i)^m(?<Index>\d+)\.mod$");
                             if (mProgram.Success)
                             {
                                 int index = int.Parse(mProgram.Groups["Index"].Value);

@@ -107,9 +107,9 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
             {
 
                 // The module name is the text between the last '/' and the last '.', e.g.
-                // "HOME:/prg/M5.mod" gives "M5". A path with a dot only before the last slash
-                // makes Substring throw.
-                if ((m_Path.Length > 0) && (m_Path.IndexOf('/') > -1) && (m_Path.IndexOf('.') > -1))
+                // "HOME:/prg/M5.mod" gives "M5". A path with a dot only before the last slash has
+                // none.
+                if ((m_Path.Length > 0) && (m_Path.IndexOf('/') > -1) && (m_Path.LastIndexOf('.') > m_Path.LastIndexOf('/')))
                 {
                     int start = m_Path.LastIndexOf('/') + 1;
                     int end = m_Path.LastIndexOf('.');
@@ -132,8 +132,8 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
         /// </summary>
         public override bool Equals(object obj)
         {
-            // Equality compares names case-insensitively, but GetHashCode stays reference-based,
-            // so equal programs can hash differently in dictionaries.
+            // Equality compares names case-insensitively, and GetHashCode hashes the name the same
+            // way.
             Program p = obj as Program;
             if (p == null)
             {
@@ -144,7 +144,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return StringComparer.OrdinalIgnoreCase.GetHashCode(Name);
         }
 
         /// <summary>

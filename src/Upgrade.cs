@@ -177,6 +177,14 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
       catch (Exception e)
         {
         Log.Exception(e);
+        // Polling goes on after a failed round, so the next one tries again.
+        lock (_timerLock)
+          {
+          if (_timer != null)
+            {
+            _timer.Change(_dueTime, Timeout.Infinite);
+            }
+          }
         }
     }
 
@@ -267,6 +275,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
                 list = new List<UpgradeInfo>();
                   continue;
                   }
+              Log.Exception(e);
               }
             }
           return list;

@@ -35,9 +35,11 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.Cyclestate
         /// <param name="cyclestateState">State of the cyclestate.</param>
         private void FireCyclestateChanged(CyclestateState cyclestateState)
         {
-            if (_cyclestateChanged != null)
+            // Read once, so a last handler removed on another thread cannot null it in between.
+            var cyclestateChanged = _cyclestateChanged;
+            if (cyclestateChanged != null)
             {
-                _cyclestateChanged(cyclestateState);
+                cyclestateChanged(cyclestateState);
             }
         }
 
@@ -106,8 +108,12 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.Cyclestate
                                                      });
               
                     // Waits at most five seconds; on timeout or a failed read the new handler is
-                    // called with Unknown.
-                    waitHandle.WaitOne(5000, false);
+                    // called with Unknown. The handle is disposed once set; after a time-out the
+                    // read may still set it.
+                    if (waitHandle.WaitOne(5000, false))
+                    {
+                        waitHandle.Dispose();
+                    }
                     // The first subscriber gets no initial call here and only sees later changes.
                     value(cyclestateState);
                 }

@@ -85,6 +85,8 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.Internal
             {
                 throw new TimeoutException("ExecuteCommand did not complete within 30sec");
             }
+            // Disposed once the worker has set it; after a time-out the worker may still set it.
+            waitForCommandToComplete.Dispose();
             if (null != commandException)
             {
                 // Rethrowing resets the stack trace to this line.

@@ -301,10 +301,14 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.JobQueue
                             }
                         });
 
-                    // Waits at most 5 s. On a timeout or a failed read, data stays null and the
-                    // handler is called with null.
-                    gotData.WaitOne(5000, false);
-                    value(data);
+                    // Waits at most 5 s. On a timeout or a failed read the handler is not called
+                    // here; it gets the queue with the next change. The handle is disposed once
+                    // set; after a time-out the read may still set it.
+                    if (gotData.WaitOne(5000, false))
+                    {
+                        gotData.Dispose();
+                        value(data);
+                    }
 
                 }
             }
@@ -318,10 +322,12 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.JobQueue
         {
             // Nothing is built when there are no listeners. The controller subscription stays
             // registered after the last one is removed.
-            if (_queueChanged != null)
+            // Read once, so a last listener removed on another thread cannot null it in between.
+            var queueChanged = _queueChanged;
+            if (queueChanged != null)
             {
                 var data = CreateJobs(e.Queue);
-                _queueChanged(data);
+                queueChanged(data);
             }
         }
 

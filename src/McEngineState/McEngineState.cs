@@ -42,9 +42,11 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.McEngineState
 
         private void FireMcEnginestateChanged(McEnginestateState state)
         {
-            // Null check covers the case where every subscriber has been removed.
-            if(_mcEnginestateChanged != null)
-                _mcEnginestateChanged(state);
+            // Null check covers the case where every subscriber has been removed; the field is read
+            // once, so a removal in between cannot null it.
+            var mcEnginestateChanged = _mcEnginestateChanged;
+            if(mcEnginestateChanged != null)
+                mcEnginestateChanged(state);
         }
 
 
