@@ -419,12 +419,8 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Internal
                     // socket URL needs the host, and the group must exist before polling.
                     if (string.IsNullOrEmpty(_subscriptionGrup))
                     {
-                        // The socket is opened only when the group was created.
                         result = InitialSubscribe(httpEventSubscription);
-                        if (result)
-                        {
-                            InitWebsocketPoll();
-                        }
+                        InitWebsocketPoll();
                     }
                     else
                     {
