@@ -25,7 +25,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Internal
         /// Volatile because the websocket close callback and the keep-alive timer read and clear
         /// this without taking _semaphore. Null and empty both mean "no group".
         /// </summary>
-        private volatile string _subscriptionGrup = string.Empty;
+        private volatile string _subscriptionGroup = string.Empty;
         private object _lockObject = new object();
         /// <summary>
         /// The keep-alive window. Every received message or open pushes the timer 30 000 ms further
@@ -44,9 +44,9 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Internal
         /// </summary>
         private object _semaphore = new object();
 
-        internal Subscription(RwsTransport _transport)
+        internal Subscription(RwsTransport transport)
         {
-            this._transport = _transport;
+            _transport = transport;
             // Created disarmed. It is only armed once the socket opens or a message arrives.
             _keepAliveTimer = new Timer(KeepAliveTimerCallback, null, Timeout.Infinite, Timeout.Infinite);
         }
@@ -143,17 +143,16 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Internal
                 {
                     foreach (var eventSubscription in _httpEventSubscriptions)
                     {
-                        var temp = eventSubscription;
                         addsubscription.Add(new Action(() =>
                         {
-                            AddSubscription(temp);
+                            AddSubscription(eventSubscription);
                         }));
                     }
                 }
 
                 // Clearing the group makes the first replayed AddSubscription create a new group
                 // and open a socket. The rest are then added to that new group.
-                _subscriptionGrup = null;
+                _subscriptionGroup = null;
 
                 foreach (var item in addsubscription)
                 {
@@ -183,7 +182,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Internal
                         }
                         if (isNumber)
                         {
-                            _subscriptionGrup = subGroup;
+                            _subscriptionGroup = subGroup;
 
                             return true;
                         }
@@ -205,9 +204,9 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Internal
                 Logger.LogDebugMessage(" Subscription_websocket_OnClose", string.Format("Code: {0}, Reason: {1}, WasClean: {2}.", e.Code, e.Reason != null ? e.Reason : "null", e.WasClean));
                 DRAVEVIO.Robotics.Paint.Logging.Log.Msg(Log.Severity.Error, "Subscription", "websocket_OnClose:Cleanup.");
 
-                // The group is cleared before the code check below, so the "_subscriptionGrup ==
+                // The group is cleared before the code check below, so the "_subscriptionGroup ==
                 // null" test there is always true. The outcome depends only on the close code.
-                _subscriptionGrup = null;
+                _subscriptionGroup = null;
 
                 if (_websocket != null)
                 {
@@ -222,7 +221,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Internal
 
                 // 1000 is a normal close and 1005 means no status was sent. Both are reported as a
                 // plain close. Any other code logs the transport out and reports an error close.
-                if ((e.Code == 1000 || e.Code == 1005) && _subscriptionGrup == null)
+                if ((e.Code == 1000 || e.Code == 1005) && _subscriptionGroup == null)
                 {
                     SetConnectionState(RobApi2ConnectionState.WebsocketClosed);
                 }
@@ -332,9 +331,9 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Internal
                     {
                         // The group id is cut out of the response body's "/poll/<id>" link, not
                         // taken from resourceState.
-                        _subscriptionGrup = ParseSubscriptionGroupOld(responseMessage.ReadContent());
-                        httpEventSubscription.SetSubscriptionGroup(_subscriptionGrup);
-                        Logger.LogMessage(Severity.Info, this.GetType().Name + " ,InitialSubscrbe(...)", string.Format(", Added: '{0}' to group {1}.", httpEventSubscription.Url, _subscriptionGrup));
+                        _subscriptionGroup = ParseSubscriptionGroupOld(responseMessage.ReadContent());
+                        httpEventSubscription.SetSubscriptionGroup(_subscriptionGroup);
+                        Logger.LogMessage(Severity.Info, this.GetType().Name + " ,InitialSubscrbe(...)", string.Format(", Added: '{0}' to group {1}.", httpEventSubscription.Url, _subscriptionGroup));
                         AddToSubscriptionList(httpEventSubscription);
                         UnpackSubscription(appState);
                     }
@@ -417,7 +416,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Internal
                 {
                     // The first subscription creates the group and then opens the socket. The
                     // socket URL needs the host, and the group must exist before polling.
-                    if (string.IsNullOrEmpty(_subscriptionGrup))
+                    if (string.IsNullOrEmpty(_subscriptionGroup))
                     {
                         result = InitialSubscribe(httpEventSubscription);
                         InitWebsocketPoll();
@@ -470,7 +469,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Internal
 
                 // The group is stamped on the subscription before the PUT. It stays set even if
                 // the request fails.
-                httpEventSubscription.SetSubscriptionGroup(_subscriptionGrup);
+                httpEventSubscription.SetSubscriptionGroup(_subscriptionGroup);
 
                 var formData = new Dictionary<string, string>();
                 formData.Add("resources", "1");
@@ -562,7 +561,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Internal
 
         private string GetGroupUrl()
         {
-            return string.Format("http://{0}/subscription/{1}", _transport.HostId, _subscriptionGrup);
+            return string.Format("http://{0}/subscription/{1}", _transport.HostId, _subscriptionGroup);
         }
 
         private void SetConnectionState(RobApi2ConnectionState robApi2ConnectionState)
@@ -642,7 +641,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Internal
             }
             // Set to empty, not null. Both mean "no group" for AddSubscription, but
             // GetSubscriptionGroup's digit check rejects it.
-            _subscriptionGrup = string.Empty;
+            _subscriptionGroup = string.Empty;
 
             SetConnectionState(RobApi2ConnectionState.WebsocketClosed);
         }

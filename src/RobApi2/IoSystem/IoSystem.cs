@@ -68,11 +68,11 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.IoSystem
 
             var state = app.State as ResourceState;
 
-            var x = state.GetResourceBySelf(GetSelfLink());
+            var resource = state.GetResourceBySelf(GetSelfLink());
 
-            if (x != null)
+            if (resource != null)
             {
-                _value = x.GetResourceProperty("lvalue").Value;
+                _value = resource.GetResourceProperty("lvalue").Value;
             }
 
             return _value;
@@ -98,9 +98,9 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.IoSystem
                 {
                     try
                     {
-                        var x = resourceState.GetResourceBySelf(GetSelfLink());
+                        var resource = resourceState.GetResourceBySelf(GetSelfLink());
 
-                        if (x != null)
+                        if (resource != null)
                         {
                             lock (_lock)
                             {
@@ -108,7 +108,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.IoSystem
                                 {
                                     return;
                                 }
-                                _value = x.GetResourceProperty("lvalue").Value;
+                                _value = resource.GetResourceProperty("lvalue").Value;
                                 SetInitialValueFlag();
                                 FireChangedEvent();
                             }

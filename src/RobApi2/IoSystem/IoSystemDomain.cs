@@ -16,9 +16,9 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.IoSystem
         List<IoSignal> _signals = new List<IoSignal>();
 
 
-        internal IoSystemDomain(DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Internal.RwsTransport _transport)
+        internal IoSystemDomain(RwsTransport transport)
         {
-            this._transport = _transport;
+            _transport = transport;
         }
 
 

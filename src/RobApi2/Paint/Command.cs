@@ -13,7 +13,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint
     /// One pending command: the waiter blocks on Event until the changed handler stores Result and
     /// sets it.
     /// </summary>
-    internal class Data
+    internal class PendingCommand
     {
         public string SerialId;
         public AutoResetEvent Event;
@@ -29,7 +29,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint
         private string _url = "rw/paint/command";
         private RobApi2Connection _connection;
         private List<CommandResult> _commandResults = new List<CommandResult>();
-        private List<Data> _commandsAwaitingResult = new List<Data>();
+        private List<PendingCommand> _commandsAwaitingResult = new List<PendingCommand>();
         private object _lock = new object();
         private object _lockObject = new object();
         private bool _singleCommandExecuting;
@@ -62,7 +62,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint
                 // still to be visited.
                 for (int index = _commandsAwaitingResult.Count - 1; index >= 0; index--)
                 {
-                    Data item = _commandsAwaitingResult
+                    PendingCommand item = _commandsAwaitingResult
                         .Skip(index)
                         .FirstOrDefault();
 
@@ -233,8 +233,8 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint
                 }
             }
 
-            Dictionary<string, string> parametre = new Dictionary<string, string>();
-            parametre.Add("number", ((int)id).ToString());
+            Dictionary<string, string> parameters = new Dictionary<string, string>();
+            parameters.Add("number", ((int)id).ToString());
 
             if (args != null)
             {
@@ -242,12 +242,12 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint
                 // arg01=5, arg02=x, and arg03 to arg10 are sent as "0".
                 for (int i = 1; i <= args.Length; i++)
                 {
-                    parametre.Add("arg" + i.ToString("00"), args[i - 1].ToString());
+                    parameters.Add("arg" + i.ToString("00"), args[i - 1].ToString());
                 }
 
                 for (int i = args.Length + 1; i <= 10; i++)
                 {
-                    parametre.Add("arg" + i.ToString("00"), "0");
+                    parameters.Add("arg" + i.ToString("00"), "0");
                 }
             }
 
@@ -256,7 +256,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint
             {
                 // Mastership is released in finally only when it was gained here.
                 requestMaster = RequestMaster(); // request master rights in-case of using the command result Event. 
-                using (TransportResult transportResult = Transport.Put("/rw/paint/command?action=send", parametre, timeout))
+                using (TransportResult transportResult = Transport.Put("/rw/paint/command?action=send", parameters, timeout))
                 {
                     if (transportResult.IsSuccessStatusCode)
                     {
@@ -265,7 +265,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint
                         Resource resource = resourceState.Resources.Where(x => x.TypeName.Equals("paint-command-serial")).FirstOrDefault();
                         string serial = resource.GetResourceProperty("serial").Value;
                         using AutoResetEvent autoResetEvent = new AutoResetEvent(false);
-                        var request = new Data
+                        var request = new PendingCommand
                         {
                             Event = autoResetEvent,
                             SerialId = serial

@@ -97,10 +97,10 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint
                 
                 // Takes the first resource of type mcenginestate; if none exists the item wraps
                 // null and its State throws.
-                Resource _mcEngineStateResource = resourceState.Resources.Where(x =>
+                Resource mcEngineStateResource = resourceState.Resources.Where(x =>
                     x.TypeName.Equals("mcenginestate", System.StringComparison.InvariantCultureIgnoreCase)
                 ).FirstOrDefault();
-                return new McEnginestateItem(_mcEngineStateResource);
+                return new McEnginestateItem(mcEngineStateResource);
             }
 
             return null;

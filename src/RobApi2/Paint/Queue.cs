@@ -286,10 +286,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint
       }
     }
 
-    /// <summary>
-    /// Backed by the "material_option_3" property.
-    /// </summary>
-    public int MaterialOption4
+    public int MaterialOption3
     {
       get
       {

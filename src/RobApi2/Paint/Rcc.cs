@@ -106,18 +106,18 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint
 				resourceState.GetResource(_url);
 				// Only the first resource of type "rcc_device" is used; further devices are
 				// ignored.
-				var cavities = resourceState.Resources.Where(x => x.TypeName.Equals("rcc_device", StringComparison.InvariantCultureIgnoreCase));
-				var cavity = cavities.FirstOrDefault();
-				if (cavity != null)
+				var devices = resourceState.Resources.Where(x => x.TypeName.Equals("rcc_device", StringComparison.InvariantCultureIgnoreCase));
+				var device = devices.FirstOrDefault();
+				if (device != null)
 				{
-					var cavityProperty = cavity.GetResourceProperty("Calibrated");
-					if (cavityProperty != null)
+					var deviceProperty = device.GetResourceProperty("Calibrated");
+					if (deviceProperty != null)
 					{
 						try
 						{
 							// Boolean flags are true only for the exact text "1"; any other value,
 							// such as "true", reads as false.
-							this.Calibrated = cavityProperty.Value.Equals("1");
+							this.Calibrated = deviceProperty.Value.Equals("1");
 						}
 						catch (Exception exc)
 						{
@@ -125,12 +125,12 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint
 						}
 					}
 
-					cavityProperty = cavity.GetResourceProperty("InPosition");
-					if (cavityProperty != null)
+					deviceProperty = device.GetResourceProperty("InPosition");
+					if (deviceProperty != null)
 					{
 						try
 						{
-							this.InPosition = cavityProperty.Value.Equals("1");
+							this.InPosition = deviceProperty.Value.Equals("1");
 						}
 						catch (Exception exc)
 						{
@@ -138,14 +138,14 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint
 						}
 					}
 
-					cavityProperty = cavity.GetResourceProperty("ColorValve");
-					if (cavityProperty != null)
+					deviceProperty = device.GetResourceProperty("ColorValve");
+					if (deviceProperty != null)
 					{
 						try
 						{
 							// Throws on negative or non-numeric text, which is logged and leaves
 							// the mask unchanged.
-							this.ColorValve = uint.Parse(cavityProperty.Value);
+							this.ColorValve = uint.Parse(deviceProperty.Value);
 						}
 						catch (Exception exc)
 						{
@@ -153,12 +153,12 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint
 						}
 					}
 
-					cavityProperty = cavity.GetResourceProperty("MotorEnabled");
-					if (cavityProperty != null)
+					deviceProperty = device.GetResourceProperty("MotorEnabled");
+					if (deviceProperty != null)
 					{
 						try
 						{
-							this.MotorEnabled = cavityProperty.Value.Equals("1");
+							this.MotorEnabled = deviceProperty.Value.Equals("1");
 						}
 						catch (Exception exc)
 						{
@@ -166,12 +166,12 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint
 						}
 					}
 
-					cavityProperty = cavity.GetResourceProperty("ActualPosition");
-					if (cavityProperty != null)
+					deviceProperty = device.GetResourceProperty("ActualPosition");
+					if (deviceProperty != null)
 					{
 						try
 						{
-							this.ActualPosition = DRAVEVIO.Robotics.Paint.Convert.Convert.ToDouble(cavityProperty.Value);
+							this.ActualPosition = DRAVEVIO.Robotics.Paint.Convert.Convert.ToDouble(deviceProperty.Value);
 						}
 						catch (Exception exc)
 						{
@@ -179,12 +179,12 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint
 						}
 					}
 
-					cavityProperty = cavity.GetResourceProperty("DockState");
-					if (cavityProperty != null)
+					deviceProperty = device.GetResourceProperty("DockState");
+					if (deviceProperty != null)
 					{
 						try
 						{
-							switch (cavityProperty.Value)
+							switch (deviceProperty.Value)
 							{
 								case "undocked":
 									this.DockState = RccDeviceDockState.Undocked;

@@ -98,9 +98,9 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Rapid
         {
             // The resource is looked up by the subscription URL, not by type name, so a matching
             // type alone does not guarantee a hit.
-            Resource _resource = resourceState.GetResourceBySelf(GetSubscribeUrl());
+            Resource resource = resourceState.GetResourceBySelf(GetSubscribeUrl());
 
-            return GetExecutionState(_resource);
+            return GetExecutionState(resource);
         }
 
         private static ExecutionState GetExecutionState(Resource resource)

@@ -12,9 +12,9 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Rapid
         Lazy<Execution> _execution;
         RwsTransport _transport;
 
-        internal RapidDomain(RwsTransport _transport)
+        internal RapidDomain(RwsTransport transport)
         {
-            this._transport = _transport;
+            _transport = transport;
 
             // Uses Lazy's default mode, which is thread-safe and caches a constructor exception
             // for later calls.
