@@ -171,8 +171,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Internal
                 using (TransportResult result = Get(path))
                 {
                     result.EnsureSuccessStatusCode();
-                    var x = result.ResultToAppState();
-                    return x;
+                    return result.ResultToAppState();
                 }
             }
             catch (Exception ex)

@@ -124,7 +124,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Internal
 
         internal bool Reconnect()
         {
-            DRAVEVIO.Robotics.Paint.Logging.Log.Msg(Log.Severity.Error, "Subscription", "Reconnect");
+            Log.Msg(Log.Severity.Error, "Subscription", "Reconnect");
             lock (_semaphore)
             {
                 // If a live socket already exists, the current group is assumed to still be valid
@@ -202,7 +202,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Internal
             lock (_lockObject)
             {
                 Logger.LogDebugMessage(" Subscription_websocket_OnClose", string.Format("Code: {0}, Reason: {1}, WasClean: {2}.", e.Code, e.Reason != null ? e.Reason : "null", e.WasClean));
-                DRAVEVIO.Robotics.Paint.Logging.Log.Msg(Log.Severity.Error, "Subscription", "websocket_OnClose:Cleanup.");
+                Log.Msg(Log.Severity.Error, "Subscription", "websocket_OnClose:Cleanup.");
 
                 // The group is cleared before the code check below, so the "_subscriptionGroup ==
                 // null" test there is always true. The outcome depends only on the close code.
@@ -503,7 +503,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Internal
                         }
                         catch (Exception ex)
                         {
-                            DRAVEVIO.Robotics.Paint.Logging.Log.Exception(ex);
+                            Log.Exception(ex);
                         }
                     });
 
@@ -627,7 +627,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Internal
 
         internal void Close()
         {
-            DRAVEVIO.Robotics.Paint.Logging.Log.Msg(Log.Severity.Error, "Subscription", "Close");
+            Log.Msg(Log.Severity.Error, "Subscription", "Close");
 
             if (_websocket != null)
             {

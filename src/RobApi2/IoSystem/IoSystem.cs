@@ -78,7 +78,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.IoSystem
             return _value;
         }
 
-        protected override void SubscriptionCallBack(DRAVEVIO.Robotics.RobApi2.Parser.AppState data)
+        protected override void SubscriptionCallBack(AppState data)
         {
             var resourceState = data.State as ResourceState;
 

@@ -21,7 +21,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Mastership
         RwsTransport _transport;
 
 
-        internal MastershipDomain(DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Internal.RwsTransport transport)
+        internal MastershipDomain(RwsTransport transport)
         {
             _transport = transport;
 
@@ -138,12 +138,12 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Mastership
             {
                 // Reading the Lazy forces a GET of the resource state before subscribing or
                 // unsubscribing; the result itself is not used.
-                var state = _resourceState.Value;
+                _ = _resourceState.Value;
                 base.AddHandlerToChangedEvent(value); 
             }
             remove 
             {
-                var state = _resourceState.Value;
+                _ = _resourceState.Value;
                 base.RemoveHandlerToChangedEvent(value); 
             }
         }
@@ -157,7 +157,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Mastership
         string _applicationValue = String.Empty;
 
 
-        internal MastershipResource(DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Internal.RwsTransport transport, DRAVEVIO.Robotics.RobApi2.Parser.Resource resource) 
+        internal MastershipResource(RwsTransport transport, DRAVEVIO.Robotics.RobApi2.Parser.Resource resource) 
             : base(transport)
         {
             _resource = resource;
@@ -274,9 +274,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Mastership
             {
                 AppState appState = base.GetAppState();
 
-                ResourceState resourceState = appState.State as ResourceState;
-
-                return resourceState;
+                return appState.State as ResourceState;
             }
             catch (Exception ex)
             {
@@ -286,10 +284,9 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Mastership
         }
 
 
-        protected override void SubscriptionCallBack(DRAVEVIO.Robotics.RobApi2.Parser.AppState data)
+        protected override void SubscriptionCallBack(AppState data)
         {
-            DRAVEVIO.Robotics.RobApi2.Parser.State state = data.State;
-            ResourceState resourceState = state as ResourceState;
+            ResourceState resourceState = data.State as ResourceState;
 
             // The values are read from the first mastership value in the event.
             var mastershipResource = resourceState.Resources.Where(r => r.TypeName.Equals("msh-resource-value",

@@ -21,7 +21,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint
         List<CavityItem> _cavityItems = new List<CavityItem>();
         object _lock = new object();
 
-        internal Cavity(DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Internal.RwsTransport transport) : base(transport)
+        internal Cavity(RwsTransport transport) : base(transport)
         {
         
         }
@@ -69,7 +69,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint
             // A null state gives an empty list.
             if (resourceState != null)
             {
-                var cavity = resourceState.GetResource(_url);
+                resourceState.GetResource(_url);
 
                 var resources = resourceState.Resources.Where(x => x.TypeName.Equals(TYPE_NAME, StringComparison.InvariantCultureIgnoreCase));
 
@@ -82,7 +82,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint
             return list;
         }
 
-        protected override void SubscriptionCallBack(DRAVEVIO.Robotics.RobApi2.Parser.AppState data)
+        protected override void SubscriptionCallBack(AppState data)
         {
             var resourceState = data.State as ResourceState;
 

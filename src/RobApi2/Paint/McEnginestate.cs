@@ -93,7 +93,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.RobApi2.Paint
             // A null resource state yields a null item, which makes a later State read throw.
             if (resourceState != null)
             {
-                Resource selfResource = resourceState.GetResource(_url);
+                resourceState.GetResource(_url);
                 
                 // Takes the first resource of type mcenginestate; if none exists the item wraps
                 // null and its State throws.
