@@ -33,9 +33,9 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
                 // The enum is sent as its int value, so its numbering must match what the
                 // controller expects.
                 Object[] inData = new Object[] { (int)position };
-                // Only a result of 0 counts as success; any other code is logged as a warning and
+                // Only Ok counts as success; any other code is logged as a warning and
                 // returns false.
-                if (PCP.ExecuteCommand(RobApi2.Paint.CommandId.AesMoveApplicator, inData).Result == 0)
+                if (PCP.ExecuteCommand(RobApi2.Paint.CommandId.AesMoveApplicator, inData).Result == RobApi2.Paint.CommandResultCode.Ok)
                 {
                     return true;
                 }
@@ -61,7 +61,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
             try
             {
                 Object[] inData = new Object[] { (int)position };
-                if (PCP.ExecuteCommand(RobApi2.Paint.CommandId.AesMoveCleaningUnit, inData).Result == 0)
+                if (PCP.ExecuteCommand(RobApi2.Paint.CommandId.AesMoveCleaningUnit, inData).Result == RobApi2.Paint.CommandResultCode.Ok)
                 {
                     return true;
                 }
@@ -87,7 +87,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
             {
                 // The operation is sent as its int value.
                 Object[] inData = new Object[] { (int)operation };
-                if (PCP.ExecuteCommand(RobApi2.Paint.CommandId.AesApplicatorChuckControl, inData).Result == 0)
+                if (PCP.ExecuteCommand(RobApi2.Paint.CommandId.AesApplicatorChuckControl, inData).Result == RobApi2.Paint.CommandResultCode.Ok)
                 {
                     return true;
                 }

@@ -48,7 +48,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
 				// Only an exact Success counts. Any other code, or an exception, makes the method
 				// return false after logging.
 				var result = PCP.ExecuteCommand(CommandId.CBSServoEnableOperationOperation, args);
-				if ((result.Result == ((int)CommandResultCode.Ok)))
+				if (result.Result == CommandResultCode.Ok)
 					return true;
                 // GetType() logs the runtime type, so a subclass shows its own name in the
                 // message.
@@ -72,7 +72,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
 				// 1 selects disable on the shared enable command, the opposite of ServoEnable's 0.
 				var args = new object[] { 1 };
 				var result = PCP.ExecuteCommand(CommandId.CBSServoEnableOperationOperation, args);
-				if ((result.Result == ((int)CommandResultCode.Ok)))
+				if (result.Result == CommandResultCode.Ok)
 					return true;
                 Log.Msg(Log.Severity.Warning, GetType().ToString() + "::ServoDisable()::Failed!");
 			}
@@ -99,7 +99,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
 				// and hold send the same command id, so the array contents alone decide what the
 				// station does.
 				var result = PCP.ExecuteCommand(CommandId.CBSServoBrakeOperation, args);
-				if ((result.Result == ((int)CommandResultCode.Ok)))
+				if (result.Result == CommandResultCode.Ok)
 					return true;
                 Log.Msg(Log.Severity.Warning, GetType().ToString() + "::ServoBrakeRelease()::Failed!");
 			}
@@ -125,7 +125,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
                 // Same command id as ServoBrakeRelease. Whether the brake is held or released
                 // depends only on the args the caller supplies.
                 var result = PCP.ExecuteCommand(CommandId.CBSServoBrakeOperation, args);
-                if ((result.Result == ((int)CommandResultCode.Ok)))
+                if (result.Result == CommandResultCode.Ok)
                     return true;
                 Log.Msg(Log.Severity.Warning, GetType().ToString() + "::ServoBrakeHold()::Failed!");
             }
@@ -145,7 +145,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
 			try
 			{
 				var result = PCP.ExecuteCommand(CommandId.CbsServoCalibration, null);
-				if ((result.Result == ((int)CommandResultCode.Ok)))
+				if (result.Result == CommandResultCode.Ok)
 					return true;
 				Log.Msg(Log.Severity.Warning, GetType().ToString() + "::ServoCalibrate()::Failed!");
 			}
@@ -172,7 +172,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
 				// this side.
 				var args = new object[] { percent };
 				var result = PCP.ExecuteCommand(CommandId.CbsServeroAcceleration, args);
-				if ((result.Result == ((int)CommandResultCode.Ok)))
+				if (result.Result == CommandResultCode.Ok)
 					return true;
                 Log.Msg(Log.Severity.Warning, GetType().ToString() + "::ServoAcceleration()::Failed!");
 			}
@@ -199,7 +199,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
 				// reject, which shows here as a false result.
 				var args = new object[] { percent };
 				var result = PCP.ExecuteCommand(CommandId.CbsServoSpeed, args);
-				if ((result.Result == ((int)CommandResultCode.Ok)))
+				if (result.Result == CommandResultCode.Ok)
 					return true;
                 Log.Msg(Log.Severity.Warning, GetType().ToString() + "::ServoSpeed()::Failed!");
 			}
@@ -365,7 +365,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
 			{
 				// Takes no arguments. Success is the only result that returns true.
 				var result = PCP.ExecuteCommand(CommandId.CbsResetStatesAndRereadData, null);
-				if ((result.Result == ((int)CommandResultCode.Ok)))
+				if (result.Result == CommandResultCode.Ok)
 					return true;
                 Log.Msg(Log.Severity.Warning, GetType().ToString() + "::ResetAndRereadData()::Failed!");
 			}
@@ -565,7 +565,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
 				// the station count here.
 				var args = new object[] { address, lockBit };
 				var result = PCP.ExecuteCommand(CommandId.CBSStationLocking, args);
-				if ((result.Result == ((int)CommandResultCode.Ok)))
+				if (result.Result == CommandResultCode.Ok)
 					return true;
                 Log.Msg(Log.Severity.Warning, GetType().ToString() + "::StationLock()::Failed!");
 			}
@@ -589,7 +589,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
 				const int unlockBit = 2;
 				var args = new object[] { address, unlockBit };
 				var result = PCP.ExecuteCommand(CommandId.CBSStationLocking, args);
-				if ((result.Result == ((int)CommandResultCode.Ok)))
+				if (result.Result == CommandResultCode.Ok)
 					return true;
                 Log.Msg(Log.Severity.Warning, GetType().ToString() + "::StationUnlock()::Failed!");
 			}
@@ -670,7 +670,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
 				// The parameter goes through unvalidated. Only Success returns true.
 				var args = new object[] { par1 };
 				var result = PCP.ExecuteCommand(CommandId.CbsSemiAutomaticMaintenanceOp, args);
-				if ((result.Result == ((int)CommandResultCode.Ok)))
+				if (result.Result == CommandResultCode.Ok)
 					return true;
                 Log.Msg(Log.Severity.Warning, GetType().ToString() + "::CbsSemiAutomaticMaintenanceOp()::Failed!");
 			}

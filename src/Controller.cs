@@ -388,9 +388,9 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
 
         public bool ErrorReset()
         {
-            // A result of 0 means success; anything else is logged as a warning and reported as
+            // Only Ok means success; anything else is logged as a warning and reported as
             // false.
-            if (PCP.ExecuteCommand(RobApi2.Paint.CommandId.ControllerResetError, null).Result == 0)
+            if (PCP.ExecuteCommand(RobApi2.Paint.CommandId.ControllerResetError, null).Result == RobApi2.Paint.CommandResultCode.Ok)
             {
                 return true;
             }
@@ -400,7 +400,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
 
         public bool MotorsOn()
         {
-            if (PCP.ExecuteCommand(RobApi2.Paint.CommandId.SystemMotorsOn, null).Result == 0)
+            if (PCP.ExecuteCommand(RobApi2.Paint.CommandId.SystemMotorsOn, null).Result == RobApi2.Paint.CommandResultCode.Ok)
             {
                 return true;
             }
@@ -410,7 +410,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
 
         public bool MotorsOff()
         {
-            if (PCP.ExecuteCommand(RobApi2.Paint.CommandId.SystemMotorsOff, null).Result == 0)
+            if (PCP.ExecuteCommand(RobApi2.Paint.CommandId.SystemMotorsOff, null).Result == RobApi2.Paint.CommandResultCode.Ok)
             {
                 return true;
             }
@@ -424,7 +424,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
             {
                 // The program number is sent with a second argument fixed at 0.
                 object[] args = new object[] { program, 0 };
-                if (PCP.ExecuteCommand(RobApi2.Paint.CommandId.ExecuteProgram, args).Result == 0)
+                if (PCP.ExecuteCommand(RobApi2.Paint.CommandId.ExecuteProgram, args).Result == RobApi2.Paint.CommandResultCode.Ok)
                 {
                     return true;
                 }

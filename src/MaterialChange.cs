@@ -735,9 +735,9 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
                 }
                 // The argument order index, force, cavity is fixed by the MaterialLoad command.
                 Object[] parameters = new Object[] { index, ifForce, cavity };
-                // Only a result of 0 counts as success; any other code is logged and turned into
+                // Only Ok counts as success; any other code is logged and turned into
                 // false.
-                if ( this.PaintController.PCP.ExecuteCommand( CommandId.MaterialLoad, parameters ).Result == 0 )
+                if ( this.PaintController.PCP.ExecuteCommand( CommandId.MaterialLoad, parameters ).Result == CommandResultCode.Ok )
                 {
                     return true;
                 }
@@ -765,9 +765,9 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
         {
             try
             {
-                // Takes no parameters; a nonzero result is logged and returned as false, and
+                // Takes no parameters; any other result is logged and returned as false, and
                 // exceptions are swallowed.
-                if ( this.PaintController.PCP.ExecuteCommand( CommandId.ResumeMaterialChange, null ).Result == 0 )
+                if ( this.PaintController.PCP.ExecuteCommand( CommandId.ResumeMaterialChange, null ).Result == CommandResultCode.Ok )
                 {
                     return true;
                 }
@@ -794,9 +794,9 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
         {
             try
             {
-                // Same contract as Resume: only result 0 succeeds, and every failure is logged and
+                // Same contract as Resume: only Ok succeeds, and every failure is logged and
                 // returned as false.
-                if ( this.PaintController.PCP.ExecuteCommand( CommandId.MaterialChangeCancel, null ).Result == 0 )
+                if ( this.PaintController.PCP.ExecuteCommand( CommandId.MaterialChangeCancel, null ).Result == CommandResultCode.Ok )
                 {
                     return true;
                 }
