@@ -327,10 +327,10 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
             // setters do not.
             try
             {
-                m_ioCalStatus = robotController.IOSystem.GetSignal("H1CalStatus");
-                m_ioBrake = robotController.IOSystem.GetSignal("H1Brake");
-                m_ioEnable = robotController.IOSystem.GetSignal("H1Enable");
-                m_ioAngleAct = robotController.IOSystem.GetSignal("H1AngleAct");
+                m_ioCalStatus = robotController.IOSystem.GetSignal(_ioCalStatus);
+                m_ioBrake = robotController.IOSystem.GetSignal(_ioBrake);
+                m_ioEnable = robotController.IOSystem.GetSignal(_ioEnable);
+                m_ioAngleAct = robotController.IOSystem.GetSignal(_ioAngleAct);
             }
             catch(Exception e)
             {

@@ -24,7 +24,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
         // IO names that lack proper prefix
         private const string _ioEnabled = "{0}Enable";
         private const string _ioBrush = "{0}Brush";
-        private const string _ioMaterial = "{0}BrushTable";
+        private const string _ioBrushTable = "{0}BrushTable";
         private const string _ioError = "{0}Error";
 
         private IOSignal m_ioEnabled;
@@ -436,7 +436,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
 
                 // IO names that lack proper prefix
                 m_ioEnabled = ioSys.GetSignal(string.Format(_ioEnabled, this.Prefix));
-                m_ioBrushTable = ioSys.GetSignal(string.Format(_ioMaterial, this.Prefix));
+                m_ioBrushTable = ioSys.GetSignal(string.Format(_ioBrushTable, this.Prefix));
                 m_ioBrush = ioSys.GetSignal(string.Format(_ioBrush, this.Prefix));
                 m_ioError = ioSys.GetSignal(string.Format(_ioError, this.Prefix));
             }
@@ -661,14 +661,14 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
 
                     if (fetch)
                     {
-                        var ar = new AutoResetEvent(false);
+                        var gotData = new AutoResetEvent(false);
                         IEnumerable<ICavityItem> data = null;
                         ThreadPool.QueueUserWorkItem(delegate
                         {
                             try
                             {
                                 data = GetCavities();
-                                ar.Set();
+                                gotData.Set();
                             }
                             catch (Exception ex)
                             {
@@ -679,9 +679,9 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
                         // that, the new subscriber is not called here; it gets the list with the
                         // next change. The handle is disposed once set; after a time-out the read
                         // may still set it.
-                        if (ar.WaitOne(5000, false))
+                        if (gotData.WaitOne(5000, false))
                         {
-                            ar.Dispose();
+                            gotData.Dispose();
                             value(data);
                         }
                     }

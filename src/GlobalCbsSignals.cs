@@ -13,8 +13,8 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
 
 		private const string _EnableAngle = "H1AngleAxisEn";
 		private const string _EnableVert = "H1VertAxisEn";
-		private const string _BreakVert = "H1VertAxisBrake";
-		private const string _BreakAngle = "H1AngleAxisBrake";
+		private const string _BrakeVert = "H1VertAxisBrake";
+		private const string _BrakeAngle = "H1AngleAxisBrake";
 		private const string _AngleAxisActPos = "H1AngleAxisActPos";
         private const string _VertAxisActPos = "H1VertAxisActPos";
 
@@ -31,8 +31,8 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
 
 		private IOSystem.IOSignal _ioEnableAngle;
 		private IOSystem.IOSignal _ioEnableVert;
-		private IOSystem.IOSignal _ioBreakVert;
-		private IOSystem.IOSignal _ioBreakAngle;
+		private IOSystem.IOSignal _ioBrakeVert;
+		private IOSystem.IOSignal _ioBrakeAngle;
 		private IOSystem.IOSignal _ioAngleAxisActPos;
 		private IOSystem.IOSignal _ioVertAxisActPos;
 
@@ -75,9 +75,9 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
 		public bool Brake
 		{
             //Same implementation for RW1 as for RW6. It doesn't really matter which one of the HW Signals we monitor. We get the same info. 
-			get { return (_ioBreakVert != null && _ioBreakAngle != null && _ioBreakVert.Value != 0.0 && _ioBreakAngle.Value != 0.0); }
+			get { return (_ioBrakeVert != null && _ioBrakeAngle != null && _ioBrakeVert.Value != 0.0 && _ioBrakeAngle.Value != 0.0); }
 			//Same implementation for RW1 as for RW6. It toggles both signals from one boolean
-			set { _ioBreakAngle.Value = _ioBreakVert.Value = (value ? 1 : 0); }
+			set { _ioBrakeAngle.Value = _ioBrakeVert.Value = (value ? 1 : 0); }
 		}
 
         /// <summary>
@@ -145,14 +145,14 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
 					_brakeChanged += value;
 
                     //Hook up Valuechanged event handling method
-                    if (_ioBreakVert != null)
+                    if (_ioBrakeVert != null)
                     {
-                        _ioBreakVert.ValueChanged += m_ioBrake_ValueChanged;
+                        _ioBrakeVert.ValueChanged += m_ioBrake_ValueChanged;
                     }
                     //Hook up Valuechanged event handling method
-                    if (_ioBreakAngle != null)
+                    if (_ioBrakeAngle != null)
                     {
-                        _ioBreakAngle.ValueChanged += m_ioBrake_ValueChanged;
+                        _ioBrakeAngle.ValueChanged += m_ioBrake_ValueChanged;
                     }
 				}
 				else
@@ -171,14 +171,14 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
                 //Remove the handling method if it's the last subscribe to the event
 				if (_brakeChanged == null || _brakeChanged.GetInvocationList().Length < 1)
 				{
-                    if (_ioBreakVert != null)
+                    if (_ioBrakeVert != null)
                     {
-                        _ioBreakVert.ValueChanged -= m_ioBrake_ValueChanged;
+                        _ioBrakeVert.ValueChanged -= m_ioBrake_ValueChanged;
                     }
 
-                    if (_ioBreakAngle != null)
+                    if (_ioBrakeAngle != null)
                     {
-                        _ioBreakAngle.ValueChanged -= m_ioBrake_ValueChanged;
+                        _ioBrakeAngle.ValueChanged -= m_ioBrake_ValueChanged;
                     }
 				}
 			}
@@ -299,8 +299,8 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
                 _ioEnableAngle = robotController.IOSystem.GetSignal(_EnableAngle);
                 _ioEnableVert = robotController.IOSystem.GetSignal(_EnableVert);
 
-                _ioBreakVert = robotController.IOSystem.GetSignal(_BreakVert);
-				_ioBreakAngle = robotController.IOSystem.GetSignal(_BreakAngle);
+                _ioBrakeVert = robotController.IOSystem.GetSignal(_BrakeVert);
+				_ioBrakeAngle = robotController.IOSystem.GetSignal(_BrakeAngle);
 
 				_ioAngleAxisActPos = robotController.IOSystem.GetSignal(_AngleAxisActPos);
                 _ioVertAxisActPos = robotController.IOSystem.GetSignal(_VertAxisActPos);

@@ -45,7 +45,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
         private Status _status;
         private Material _material = null;
         private Material _pendingMaterial = null;
-        private Boolean _mcTaskStopped = false;
+        private Boolean _mcTaskRunning = false;
         #endregion
 
         #region Constructors
@@ -219,7 +219,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
         {
             try
             {
-                bool mcTaskStopped = false;
+                bool mcTaskRunning = false;
                 // Task names are matched by a case-insensitive "mctask" prefix; a single task that
                 // is not Stopped sets the flag and ends the scan.
                 foreach (Task t in PaintController.RobotController.Rapid.Tasks)
@@ -228,16 +228,16 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
                     {
                         if (t.ExecutionState != Rapid.ExecutionState.Stopped)
                         {
-                            mcTaskStopped = true;
+                            mcTaskRunning = true;
                             break;
                         }
                         else
                         {
-                            mcTaskStopped = false;
+                            mcTaskRunning = false;
                         }
                     }
                 }
-                this._mcTaskStopped = mcTaskStopped;
+                this._mcTaskRunning = mcTaskRunning;
                 if (this._statusChanged != null)
                 {
                     // Unlike the engine-state path, this notification runs synchronously on the
@@ -279,21 +279,21 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
             {
                 // A new list is built on every read, so the lock guards nothing shared; callers
                 // get a fresh read-only snapshot sorted by index.
-                List<Material> _Materials = new List<Material>();
+                List<Material> materials = new List<Material>();
                 try
                 {
                     // Get Mapping
                     Mapping map = PaintController.Mappings.Get( "MaterialAliasFile" );
 
                     // Make list of materials
-                    lock ( _Materials )
+                    lock ( materials )
                     {
                         foreach ( KeyValuePair<Int32, String> pair in map )
                         {
-                            _Materials.Add( new Material( this.PaintController.Mappings, pair.Key ) );
+                            materials.Add( new Material( this.PaintController.Mappings, pair.Key ) );
                         }
                     }
-                    _Materials.Sort();
+                    materials.Sort();
                 }
                 catch ( Exception ex )
                 {
@@ -301,7 +301,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
                     // list comes back rather than an exception.
                     Log.Exception( ex );
                 }
-                return _Materials.AsReadOnly();
+                return materials.AsReadOnly();
             }
         }
 

@@ -89,14 +89,14 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
                     {
                         _ioError = _paintController.RobotController.IOSystem.GetSignal(_ioRobotErrorName);
                     }
-                    catch (Exception ex3)
+                    catch (Exception ex)
                     {
-                        Log.Exception(ex3);
+                        Log.Exception(ex);
                     }
                 }
             }
-            catch (Exception ex1)
-            { Log.Exception(ex1); }
+            catch (Exception ex)
+            { Log.Exception(ex); }
         }
 
         #region StatusChanged
@@ -241,11 +241,11 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
             {
                 // Recorded before removal so the variable handler is detached only when this
                 // removal empties the list.
-                bool flag = _programChanged != null && _programChanged.GetInvocationList().Length == 1;
+                bool lastHandler = _programChanged != null && _programChanged.GetInvocationList().Length == 1;
                 _programChanged -= value;
                 if (_programChanged == null)
                 {
-                    if (flag && (_rapidProgramIndex != null))
+                    if (lastHandler && (_rapidProgramIndex != null))
                     {
                         _rapidProgramIndex.ValueChanged -= new Handler<Variable, string>(m_rapidProgramIndex_ValueChanged);
                     }
@@ -333,11 +333,11 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
             }
             remove
             {
-                bool flag = _optionChanged != null && _optionChanged.GetInvocationList().Length == 1;
+                bool lastHandler = _optionChanged != null && _optionChanged.GetInvocationList().Length == 1;
                 _optionChanged -= value;
                 if (_optionChanged == null)
                 {
-                    if (flag && (_rapidOptionIndex != null))
+                    if (lastHandler && (_rapidOptionIndex != null))
                     {
                         _rapidOptionIndex.ValueChanged -= new Handler<Variable, string>(m_rapidOptionIndex_ValueChanged);
                     }
@@ -421,11 +421,11 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
             }
             remove
             {
-                bool flag = _errorChanged != null && _errorChanged.GetInvocationList().Length == 1;
+                bool lastHandler = _errorChanged != null && _errorChanged.GetInvocationList().Length == 1;
                 _errorChanged -= value;
                 if (_errorChanged == null)
                 {
-                    if (flag && (_ioError != null))
+                    if (lastHandler && (_ioError != null))
                     {
                         _ioError.ValueChanged -= new Handler<IOSignal, double>(m_ioError_ValueChanged);
                     }
@@ -527,7 +527,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
         }
 
 
-        #region public Program[] GetPrograms()
+        #region Programs
 
         /// <summary>
         /// Deletes the program file and clears its alias.
@@ -615,18 +615,18 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
                             if (mProgram.Success)
                             {
                                 int index = int.Parse(mProgram.Groups["Index"].Value);
-                                bool bAdd = false;
+                                bool alreadyListed = false;
                                 // A mapped index wins over a file with the same number, so a
                                 // program moved in the mapping is not listed twice.
                                 foreach (Program p in lstProgram)
                                 {
                                     if (p.Index == index)
                                     {
-                                        bAdd = true;
+                                        alreadyListed = true;
                                         break;
                                     }
                                 }
-                                if (bAdd == false)
+                                if (alreadyListed == false)
                                 {
                                     lstProgram.Add(new Program(PaintController.Mappings, index, fi.FullPath));
                                 }

@@ -38,9 +38,9 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
     private const string _fileNameHost = "node{0}";
 
     /// <summary>
-    /// File name fuffix for the host installation state file.
+    /// File name suffix for the host installation state file.
     /// </summary>
-    private const string _fileNameFuffix = ".status";
+    private const string _fileNameSuffix = ".status";
 
     /// <summary>
     /// Paintcontroller instance
@@ -211,7 +211,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
               {
                 _translatedPath = FileSystem.TranslatePath(_filePath);
               }
-            var files = _paintController.RobotController.FileServices.GetFiles(_translatedPath, "*" + _fileNameFuffix);
+            var files = _paintController.RobotController.FileServices.GetFiles(_translatedPath, "*" + _fileNameSuffix);
             _fileInfos = new List<FileInfo>(files);
             return _fileInfos;
           }

@@ -101,7 +101,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.Rcc
 							{
 								try
 								{
-									_controller.RobApi2Connection.Paint.Rcc.AddHandlerToChangedEvent(CavityStateChanged);
+									_controller.RobApi2Connection.Paint.Rcc.AddHandlerToChangedEvent(RccStateChanged);
 								}
 								catch (Exception exception)
 								{
@@ -146,7 +146,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.Rcc
 		/// </summary>
 		/// <param name="sender">Sender object</param>
 		/// <param name="args">Event arguments</param>
-		private void CavityStateChanged(object sender, RobApi2.Paint.RccChangedEventArgs args)
+		private void RccStateChanged(object sender, RobApi2.Paint.RccChangedEventArgs args)
 		{
 			// Forwards controller changes to local subscribers; with none left the change is
 			// dropped.
