@@ -59,8 +59,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
                     {
                         // Maps the position signal through its EIO DeviceMap to a device, then to
                         // the tracker owning that device's first child signal.
-                        Domain domEIO = null;
-                        domEIO = m_RobotController.Configuration.GetDomain("EIO");
+                        Domain domEIO = m_RobotController.Configuration.GetDomain("EIO");
                         Configuration.Type typSignal = null;
                         if (domEIO != null)
                             typSignal = domEIO.GetType("EIO_SIGNAL");
@@ -261,9 +260,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
                 double val = ((double)param.Value);
                 // The factor is taken as meters per 1000 counts: a factor of 0.5 gives 2000 counts
                 // per meter; a factor of 0 gives infinity.
-                double cpm2 = 1000.0 / val;
-
-                return cpm2;
+                return 1000.0 / val;
             }
         }
 

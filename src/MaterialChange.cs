@@ -76,8 +76,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
             {
                 // Logging and rethrowing inside a Lazy factory means the exception is cached, so
                 // every later read of Cbs throws it again.
-                Cbs aCbs = new Cbs(this.PaintController);
-                return aCbs;
+                return new Cbs(this.PaintController);
             }
             catch (Exception ex)
             {
@@ -106,8 +105,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
         {
             try
             {
-                CavityRw6 cavityRw6 = new CavityRw6(this);
-                return cavityRw6;
+                return new CavityRw6(this);
             }
             catch (Exception ex)
             {
@@ -407,7 +405,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
             {
                 // The first subscriber attaches to the engine-state event and to each MC task's
                 // state event; later subscribers only join the delegate.
-                if (this._statusChanged == null || (this._statusChanged as Delegate).GetInvocationList().Length < 1)
+                if (this._statusChanged == null || this._statusChanged.GetInvocationList().Length < 1)
                 {
                     this._statusChanged += value;
                     this.PaintController.RobApi2Connection.Paint.McEngineState.AddHandlerToChangedEvent(this.McEngineState_McEngineStateChanged);
@@ -425,7 +423,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
                 }
                 // Every subscriber after the first immediately receives the current status; the
                 // first one does not.
-                if ((this._statusChanged as Delegate).GetInvocationList().Length > 1)
+                if (this._statusChanged.GetInvocationList().Length > 1)
                 {
                     value(this, this.Status);
                 }
@@ -435,7 +433,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
                 this._statusChanged -= value;
                 // When the last subscriber leaves, the controller handlers are detached so that no
                 // further callbacks arrive.
-                if (this._statusChanged == null || (this._statusChanged as Delegate).GetInvocationList().Length < 1)
+                if (this._statusChanged == null || this._statusChanged.GetInvocationList().Length < 1)
                 {
                     this.PaintController.RobApi2Connection.Paint.McEngineState.RemoveHandlerToChangedEvent(this.McEngineState_McEngineStateChanged);
                     foreach (Task t in PaintController.RobotController.Rapid.Tasks)
@@ -467,7 +465,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
         {
             add
             {
-                if (this._errorChanged == null || (this._errorChanged as Delegate).GetInvocationList().Length < 1)
+                if (this._errorChanged == null || this._errorChanged.GetInvocationList().Length < 1)
                 {
                     this._errorChanged += value;
                     if (this._ioError != null)
@@ -482,7 +480,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
                     this._errorChanged += value;
                 }
                 // Subscribers after the first immediately receive the current error state.
-                if ((this._errorChanged as Delegate).GetInvocationList().Length > 1)
+                if (this._errorChanged.GetInvocationList().Length > 1)
                 {
                     value(this, this.Error);
                 }
@@ -490,7 +488,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
             remove
             {
                 this._errorChanged -= value;
-                if (this._errorChanged == null || (this._errorChanged as Delegate).GetInvocationList().Length < 1)
+                if (this._errorChanged == null || this._errorChanged.GetInvocationList().Length < 1)
                 {
                     if (this._ioError != null)
                     {
@@ -532,7 +530,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
         {
             add
             {
-                if (this._materialChanged == null || (this._materialChanged as Delegate).GetInvocationList().Length < 1)
+                if (this._materialChanged == null || this._materialChanged.GetInvocationList().Length < 1)
                 {
                     this._materialChanged += value;
                     // With no material variable the handler is still kept, but nothing will raise
@@ -546,7 +544,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
                 {
                     this._materialChanged += value;
                 }
-                if ((this._materialChanged as Delegate).GetInvocationList().Length > 1)
+                if (this._materialChanged.GetInvocationList().Length > 1)
                 {
                     value(this, this.Material);
                 }
@@ -554,7 +552,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
             remove
             {
                 this._materialChanged -= value;
-                if (this._materialChanged == null || (this._materialChanged as Delegate).GetInvocationList().Length < 1)
+                if (this._materialChanged == null || this._materialChanged.GetInvocationList().Length < 1)
                 {
                     if (this._rapidMaterialIndex != null)
                     {
@@ -572,7 +570,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
                 if (value != null && value.Length > 0)
                 {
                     // An index not in the mapping sets _material to null, and null is passed on.
-                    _material = this.GetMaterial(Int32.Parse(value)); ;
+                    _material = this.GetMaterial(Int32.Parse(value));
                 }
                 if (this._materialChanged != null)
                 {
@@ -619,7 +617,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
             {
                 // Same subscription scheme as MaterialChanged, attached to the selected-material
                 // variable.
-                if (this._pendingMaterialChanged == null || (this._pendingMaterialChanged as Delegate).GetInvocationList().Length < 1)
+                if (this._pendingMaterialChanged == null || this._pendingMaterialChanged.GetInvocationList().Length < 1)
                 {
                     this._pendingMaterialChanged += value;
                     if (this._rapidPendingMaterialIndex != null)
@@ -631,7 +629,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
                 {
                     this._pendingMaterialChanged += value;
                 }
-                if ((this._pendingMaterialChanged as Delegate).GetInvocationList().Length > 1)
+                if (this._pendingMaterialChanged.GetInvocationList().Length > 1)
                 {
                     value(this, this.PendingMaterial);
                 }
@@ -639,7 +637,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
             remove
             {
                 this._pendingMaterialChanged -= value;
-                if (this._pendingMaterialChanged == null || (this._pendingMaterialChanged as Delegate).GetInvocationList().Length < 1)
+                if (this._pendingMaterialChanged == null || this._pendingMaterialChanged.GetInvocationList().Length < 1)
                 {
                     if (this._rapidPendingMaterialIndex != null)
                     {

@@ -112,7 +112,6 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
                 // late subscriber then gets the current status right away, while the first one
                 // waits for the first state change.
                 bool hasBeenSubscribed=false;
-                Status tempStatus;
                 lock (_subscriptionLock)
                 {
                     // Only the first subscriber queues the controller-side registration.
@@ -149,8 +148,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
                 //If the event was already subscribed when this function was entered we invoke the callback with the current status, else we avoid it as it will be triggered on update
                 if (hasBeenSubscribed)
                 {
-                    tempStatus = _status;
-                    value(this, tempStatus);
+                    value(this, _status);
                 }
             }
             // Removing the last handler leaves the controller-side registration in place, because

@@ -26,7 +26,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
                 m_Index = index;
                 m_Path = path;
                 //Trigger of module name extraction...
-                string dummy = Module;
+                _ = Module;
             }
             catch (Exception ex)
             { Log.Exception(ex); }

@@ -42,12 +42,9 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.Internal
             if (variable == null)
                 return Status.Unknown;
 
-            string result = string.Empty;
-
             try
             {
-                result = variable.Value;
-                return UnpackStatus(result);
+                return UnpackStatus(variable.Value);
             }
             catch (Exception ex)
             {

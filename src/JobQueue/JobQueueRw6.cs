@@ -24,19 +24,15 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.JobQueue
 
         public bool Append(int prg, int mtrl, int prgOpt1, int quantity)
         {
-            int prgIndex = prg;
-            int mtrlIndex = mtrl;
-            int prgOpt1t = prgOpt1;
             int prgOpt2 = 0;
             int prgOpt3 = 0;
             int prgOpt4 = 0;
             int prgOpt5 = 0;
             int prgOpt6 = 0;
-            int quantityt = quantity;
             // The command takes nine values: program, material, six program options and quantity.
             // Options two to six are always sent as zero, so only option one can be set from here.
             object[] parameterArray = new object[] {
-               prgIndex, mtrlIndex, prgOpt1t, prgOpt2, prgOpt3, prgOpt4, prgOpt5, prgOpt6, quantityt
+               prg, mtrl, prgOpt1, prgOpt2, prgOpt3, prgOpt4, prgOpt5, prgOpt6, quantity
             };
 
             // Any result other than OK is logged and reported as false. Exceptions from
@@ -130,10 +126,9 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.JobQueue
 
         public bool JobDelete(int jobId)
         {
-            int Jobid = jobId;
             try
             {
-                object[] parameterArray = new object[] { Jobid };
+                object[] parameterArray = new object[] { jobId };
                 if (_controller.PCP.ExecuteCommand(CommandId.JobQueueDelete, parameterArray).Result == CommandResultCode.Ok)
                 {
                     return true;
@@ -153,20 +148,15 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.JobQueue
 
         public bool JobModify(int prg, int mtrl, int prgOpt1, int quantity, int id)
         {
-            int prgIndex = prg;
-            int mtrlIndex = mtrl;
-            int prgOpt1t = prgOpt1;
             int prgOpt2 = 0;
             int prgOpt3 = 0;
             int prgOpt4 = 0;
             int prgOpt5 = 0;
             int prgOpt6 = 0;
-            int quantityt = quantity;
-            int queueId = id;
             try
             {
                 // Append's nine-value layout, followed by the queue id of the job to change.
-                object[] parameterArray = new object[] { prgIndex, mtrlIndex, prgOpt1t, prgOpt2, prgOpt3, prgOpt4, prgOpt5, prgOpt6, quantityt, queueId };
+                object[] parameterArray = new object[] { prg, mtrl, prgOpt1, prgOpt2, prgOpt3, prgOpt4, prgOpt5, prgOpt6, quantity, id };
                 if (_controller.PCP.ExecuteCommand(CommandId.JobQueueModify, parameterArray).Result == CommandResultCode.Ok)
                 {
                     return true;
@@ -196,8 +186,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.JobQueue
             get
             {
                 // Every read fetches the whole queue from the controller; nothing is cached.
-                var jobQueue = CreateJobs(_controller.RobApi2Connection.Paint.JobQueue.GetQueue());
-                return jobQueue;
+                return CreateJobs(_controller.RobApi2Connection.Paint.JobQueue.GetQueue());
             }
         }
 
@@ -227,8 +216,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint.JobQueue
                 }
                 // Returns a fresh copy, so later changes to the queue never alter a list a caller
                 // already holds.
-                var d = jobs.ToList();
-                return d;
+                return jobs.ToList();
             }
         }
 
