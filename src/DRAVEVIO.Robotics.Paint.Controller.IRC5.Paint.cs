@@ -578,7 +578,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
 
         public class CavityRw6 : ICavity
         {
-            #region ImpletementMethodAndPrimitives
+            #region ImplementMethodAndPrimitives
 
             private MaterialChange _materialChange;
             private bool _isSubscribed;
@@ -700,8 +700,8 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
 
 
 
-            #endregion ImpletementMethodAndPrimitives
-            #region InterfaceMemeberes
+            #endregion ImplementMethodAndPrimitives
+            #region InterfaceMembers
 
             IList<ICavityItem> ICavity.Cavities
             {
@@ -714,7 +714,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Paint
                 add { CavityChanged += value; }
                 remove { CavityChanged -= value; }
             }
-            #endregion InterfaceMemeberes
+            #endregion InterfaceMembers
         }
     }
 
